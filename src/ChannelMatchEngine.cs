@@ -1,0 +1,24 @@
+using System;
+using System.Linq;
+namespace Atlas.Windows;
+/// <summary>
+/// Valid marks samples that were resampled from valid source data; invalid samples show as zero and
+/// are left out of the metrics.
+/// </summary>
+public static class ChannelMatchEngine{public record Plane(double[] Values,bool[] Valid);
+ public static Plane Translate(Plane plane,int w,int h,double x,double y,double gain){if(w<2||h<2||w>96||h>96||plane.Values.Length!=w*h||plane.Valid.Length!=w*h||plane.Values.Any(v=>!double.IsFinite(v))||!double.IsFinite(x)||!double.IsFinite(y)||!double.IsFinite(gain)||Math.Abs(x)>3||Math.Abs(y)>3||gain<0||gain>2)throw new ArgumentException("Invalid source plane or support.");var output=new double[w*h];var valid=new bool[w*h];
+  // A pixel is valid only when every tap with non-zero weight is valid, so each pass can shrink
+  // the valid area. At the right or bottom edge the clamped tap has weight zero.
+  for(int y0=0;y0<h;y0++)for(int x0=0;x0<w;x0++){double sx=x0-x,sy=y0-y;if(sx<0||sy<0||sx>w-1||sy>h-1)continue;int x1=(int)Math.Floor(sx),y1=(int)Math.Floor(sy),x2=Math.Min(w-1,x1+1),y2=Math.Min(h-1,y1+1);double fx=sx-x1,fy=sy-y1;(int Index, double Weight)[] taps={(y1*w+x1,(1-fx)*(1-fy)),(y1*w+x2,fx*(1-fy)),(y2*w+x1,(1-fx)*fy),(y2*w+x2,fx*fy)};if(!taps.Any(t=>t.Weight!=0&&!plane.Valid[t.Index])){int i=y0*w+x0;output[i]=gain*taps.Sum(t=>plane.Values[t.Index]*t.Weight);valid[i]=true;}}
+  return new(output,valid);}
+ public static LabResult Compute(LabParameters p){int w=p.I("width",64),h=p.I("height",48),passes=p.I("passes",1);if(w<24||w>96||h<24||h>96||passes<1||passes>3)throw new ArgumentException("Use 24…96 samples per side.");double g(int x,int y){double u=(double)x/(w-1),v=(double)y/(h-1);return .035+.18*Math.Exp(-Math.Pow((u-.56)/.22,2)-Math.Pow((v-.57)/.24,2))+.58*Math.Exp(-(Math.Pow(x-.34*(w-1),2)+Math.Pow(y-.35*(h-1),2))/2.42)+.35*Math.Exp(-(Math.Pow(x-.71*(w-1),2)+Math.Pow(y-.68*(h-1),2))/1.62)+.018*(1+Math.Sin(1.7*x)*Math.Cos(1.3*y));}
+  // Red and blue get known offsets against green. The correction is split into equal passes, each
+  // shifting by offset/passes and applying gain^(1/passes). For example, gain 1.44 over two passes
+  // applies 1.2 twice.
+  var truth=NM.Grid(w,h,g);var clean=new Plane(truth,Enumerable.Repeat(true,w*h).ToArray());var original=new[]{Translate(clean,w,h,1.2,-.6,.85),clean,Translate(clean,w,h,-.9,.8,1.12)};var result=original.ToArray();foreach(int i in new[]{0,2}){string pre=i==0?"red":"blue";if(p.B(pre+"Enabled",true)){double tx=p.V(pre+"X",0)/passes,ty=p.V(pre+"Y",0)/passes,sg=Math.Pow(p.V(pre+"Gain",1),1.0/passes);for(int k=0;k<passes;k++)result[i]=Translate(result[i],w,h,tx,ty,sg);}}
+  // Metrics use only samples valid in all three channels and at least 8 samples from every edge.
+  var common=Enumerable.Range(0,w*h).Where(i=>result.All(c=>c.Valid[i])).ToArray();var metric=common.Where(i=>i%w>=8&&i%w<w-8&&i/w>=8&&i/w<h-8).ToArray();var r=new LabResult();r.Images.Add(new NewerRaster("Original channel mismatch",w,h,Enumerable.Range(0,w*h).Select(i=>new NewerRGB(original[0].Valid[i]?NM.Unit(original[0].Values[i]):0,original[1].Valid[i]?NM.Unit(original[1].Values[i]):0,original[2].Valid[i]?NM.Unit(original[2].Values[i]):0)).ToArray()));r.Images.Add(new NewerRaster("Translated and scaled channels",w,h,Enumerable.Range(0,w*h).Select(i=>new NewerRGB(result[0].Valid[i]?NM.Unit(result[0].Values[i]):0,result[1].Valid[i]?NM.Unit(result[1].Values[i]):0,result[2].Valid[i]?NM.Unit(result[2].Values[i]):0)).ToArray()));r.Image("Common valid support",w,h,Enumerable.Range(0,w*h).Select(i=>result.All(c=>c.Valid[i])?1.0:0.0).ToArray());r.Metric("Red/green RMS",NM.RMS(metric.Select(i=>result[0].Values[i]-result[1].Values[i]))).Metric("Blue/green RMS",NM.RMS(metric.Select(i=>result[2].Values[i]-result[1].Values[i]))).Metric("Truth RMS",NM.RMS(metric.SelectMany(i=>result.Select(c=>c.Values[i]-truth[i])))).Metric("Metric samples",metric.Length).Metric("Common support",common.Length).Metric("Raw samples outside display",result.Sum(c=>c.Values.Where((v,i)=>c.Valid[i]&&(v<0||v>1)).Count()));
+  // Row 0.35·(h−1) crosses the first bright spot; h=48 gives 16.45, rounded to 16. Invalid samples
+  // become NaN in the profile.
+  r.Images.Add(new NewerRaster("Absolute change ×4",w,h,Enumerable.Range(0,w*h).Select(i=>new NewerRGB(Ch(0,i),Ch(1,i),Ch(2,i))).ToArray()));double Ch(int c,int i)=>!result[c].Valid[i]||!original[c].Valid[i]?0:Math.Min(1,4*Math.Abs(result[c].Values[i]-original[c].Values[i]));for(int i=0;i<3;i++){r.Arrays["result"+i]=result[i].Values;int row=(int)Math.Round(.35*(h-1),MidpointRounding.AwayFromZero);r.Charts.Add(new("Red, Green, Blue".Split(", ")[i]+" profile through star row",Enumerable.Range(0,w).Select(x=>{int k=row*w+x;return result[i].Valid[k]?NM.Unit(result[i].Values[k]):double.NaN;}).ToArray(),null,null,false,0,1));}return r;}
+}
