@@ -1,4 +1,4 @@
-using System.Text.Json.Nodes;using Avalonia.Controls;using Avalonia.Controls.Primitives;using Avalonia.Layout;using Avalonia.Media;using Avalonia.Threading;
+using System.Text.Json.Nodes;using Avalonia.Controls;using Avalonia.Controls.Primitives;using Avalonia.Layout;using Avalonia.Media;using Avalonia.Threading;using Avalonia.Input.Platform;
 using Avalonia;
 using Avalonia.LogicalTree;
 using Markdig;

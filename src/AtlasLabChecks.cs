@@ -25,15 +25,15 @@ public static class AtlasLabChecks {
         var wrong=BackgroundNeutralizationEngine.Compute(input with{Reference=BackgroundNeutralizationEngine.Reference.Object});
         Check(wrong.SkyError>a.SkyError+.1 && wrong.ClippedSamples>a.ClippedSamples,"Wrong reference harms sky");
         Check(wrong.Raw.Any(p=>p.R<0),"Raw negative retained");
-        var scalar=BackgroundNeutralizationEngine.Compute(input with{TargetOffsetR=.16});
-        // Raising TargetOffsetR by 0.1 from the input's 0.06 must move R and G by exactly 0.1.
+        var scalar=BackgroundNeutralizationEngine.Compute(input with{Target=.16});
+        // Raising Target by 0.1 from the input's 0.06 must move R and G by exactly 0.1.
         for(int i=0;i<a.Raw.Length;i++){Near(scalar.Raw[i].R-a.Raw[i].R,.1,"Target scalar R");Near(scalar.Raw[i].G-a.Raw[i].G,.1,"Target scalar G");}
         // A per-channel constant offset preserves differences within a channel.
         Near(a.Raw[500].R-a.Raw[100].R,a.Original[500].R-a.Original[100].R,"Within-channel differences");
-        foreach(var s in new[]{0,.2})foreach(var n in new[]{0,1.5})foreach(var r in Enum.GetValues<BackgroundNeutralizationEngine.Reference>()) Check(BackgroundNeutralizationEngine.Compute(input with{TargetOffsetR=s,CompressionScale=n,Reference=r}).Raw.All(p=>double.IsFinite(p.R)&&double.IsFinite(p.G)&&double.IsFinite(p.B)),"Finite extrema");
+        foreach(var s in new[]{0,.2})foreach(var n in new[]{0,1.5})foreach(var r in Enum.GetValues<BackgroundNeutralizationEngine.Reference>()) Check(BackgroundNeutralizationEngine.Compute(input with{Target=s,Cast=n,Reference=r}).Raw.All(p=>double.IsFinite(p.R)&&double.IsFinite(p.G)&&double.IsFinite(p.B)),"Finite extrema");
         // Only ArgumentException counts as rejection. Any other exception escapes Run.
-        foreach(var bad in new[]{input with{Compression=0},input with{CompressionScale=double.NaN},input with{NoiseReduction=.9,Compression=.1}}){bool threw=false;try{BackgroundNeutralizationEngine.Compute(bad);}catch(ArgumentException){threw=true;}Check(threw,"Invalid settings rejected");}
-        var display=BackgroundNeutralizationEngine.Compute(input with{Display=BackgroundNeutralizationEngine.DisplayMode.Median});
+        foreach(var bad in new[]{input with{Upper=0},input with{Cast=double.NaN},input with{Lower=.9,Upper=.1}}){bool threw=false;try{BackgroundNeutralizationEngine.Compute(bad);}catch(ArgumentException){threw=true;}Check(threw,"Invalid settings rejected");}
+        var display=BackgroundNeutralizationEngine.Compute(input with{GuidedStep=3});
         Check(a.Raw.SequenceEqual(display.Raw),"Presentation invariant");
         Check(BackgroundNeutralizationEngine.Offsets([],0,1,.1)==null,"Empty samples rejected");
         Check(BackgroundNeutralizationEngine.Offsets([new(double.PositiveInfinity,.2,.3)],0,1,.1)==null,"Non-finite samples rejected");

@@ -32,7 +32,7 @@ public static class CometEngine {
     /// Averages each pixel over only the planes that support it, and pixels with zero support get
     /// 0. This needs at least one plane, and all planes must have equal length.
     /// </summary>
-    public static (double[] Values, int[] Count) Average(Plane[] planes) {
+    public static (double[] Values, int[] Count) Average(params Plane[] planes) {
         var sum = new double[planes[0].Values.Length]; var count = new int[sum.Length];
         foreach (var p in planes) for (int i = 0; i < sum.Length; i++) if (p.Support[i]) { sum[i] += p.Values[i]; count[i]++; }
         return (sum.Select((v, i) => count[i] > 0 ? v / count[i] : 0.0).ToArray(), count);

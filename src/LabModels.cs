@@ -18,4 +18,4 @@ public record NewerLabSpec(
     string ID,
     string Title,
     Func<LabParameters, LabResult> Compute,
-    LabControlSpec[] Controls);
+    params LabControlSpec[] Controls);

@@ -113,7 +113,7 @@ public static class LegacyAChecks
         Near(new Saturation { Bias = 2, Band = 1 }.Weight(.99), .95, "Hue wrap weight");
         var red = Saturation.RGB(2.0 / 3, .5, .8);
         // Bias 2 on saturation .5 would pass 1, so the result must be clamped to exactly 1.
-        Near(Saturation.HSV(new Saturation { Bias = 2 }.Mapped(red)).S, 1, "Saturation ceiling");
+        Near(Saturation.HSV(new Saturation { Bias = 2 }.Mapped(red)).Saturation, 1, "Saturation ceiling");
 
         var integration = new Integration();
         var mean = integration.Combined(new[] { 1.0, 2, 3 });
@@ -125,7 +125,7 @@ public static class LegacyAChecks
         Near(rejected.Value, .1, "Known median rejection"); OK(rejected.Samples == 3, "Rejection sample count");
         Near(Integration.Normal(0xDF3UL), Integration.Normal(0xDF3UL), "Deterministic normal draw");
         var stack = integration.Measure();
-        OK(stack.Error < stack.Single, "Stack reduces known scene error");
+        OK(stack.IntegratedRmse < stack.NormalRmse, "Stack reduces known scene error");
 
         var translation = new Translation();
         Near(translation.Fit.X, -.1, "Translation x fit");
@@ -188,7 +188,7 @@ public static class LegacyAChecks
             Near(calibration.Flat(0, 0), 1 - opacity, "Flat corner response");
         }
         var wrong = new Calibration { RemoveBiasFromDark = false }.Measure();
-        OK(wrong.Error > .05 && wrong.Minimum > 0 && wrong.Negative < 0, "Wrong calibration retains negative raw values");
+        OK(wrong.Error > .05 && wrong.Minimum < 0 && wrong.Negative > 0, "Wrong calibration retains negative raw values");
 
         var selection = new Selection { MaximumWidth = 4.5, RejectCloud = false };
         Near(selection.Minutes, 30, "Selection time");

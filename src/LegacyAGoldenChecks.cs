@@ -55,19 +55,19 @@ public static class LegacyAGoldenChecks
         foreach (bool reject in new[] { false, true })
         {
             var result = new Integration { Count = 6, Noise = .04, Reject = reject }.Measure();
-            actual["integration-" + Flag(reject)] = new[] { result.minimum, result.maximum, (double)result.pixels }.Concat(Probe(result.Stack)).Concat(Probe(result.standardDeviation)).ToArray();
+            actual["integration-" + Flag(reject)] = new[] { result.NormalRmse, result.IntegratedRmse, (double)result.Rejected }.Concat(Probe(result.Normal)).Concat(Probe(result.Integrated)).ToArray();
         }
         foreach (bool apply in new[] { false, true })
         {
             Translation t = new() { DX = .13, DY = -.09, Apply = apply };
-            actual["alignment-" + Flag(apply)] = new[] { t.Fit.dx, t.Fit.dy, t.Residual }.Concat(Probe(MathA.Raster(t.CorrectedPixel, 128, 84))).ToArray();
+            actual["alignment-" + Flag(apply)] = new[] { t.Fit.X, t.Fit.Y, t.Residual }.Concat(Probe(MathA.Raster(t.CorrectedPixel, 128, 84))).ToArray();
         }
         foreach (bool real in new[] { false, true })
         {
             GreenSuppression g = new() { Excess = .22, Mix = .75, RealFeature = real };
             actual["scnr-" + Flag(real)] = Probe(MathA.Raster(g.Source, 128, 84).Map(g.Mapped));
         }
-        Multiscale ms = new(StarMask: null);
+        Multiscale ms = new(source: null);
         for (int l = 0; l < 4; l++)
         {
             MonoPlane x = ms.Reconstruct(l, .4, .025);
@@ -84,7 +84,7 @@ public static class LegacyAGoldenChecks
         {
             Calibration cal = new() { FlatStrength = .6, StoredDarkIncludesBias = storedIncludesBias, RemoveBiasFromDark = true, SubtractTargetBias = true, DivideFlat = true };
             var out0 = cal.Measure();
-            actual["calibration-" + Flag(storedIncludesBias)] = new[] { cal.StoredDark, cal.UsedDark, out0.raw, (double)out0.clipped, out0.standardDeviation }.Concat(Probe(MathA.Raster(cal.Output, 128, 84))).ToArray();
+            actual["calibration-" + Flag(storedIncludesBias)] = new[] { cal.StoredDark, cal.UsedDark, out0.Error, (double)out0.Negative, out0.Minimum }.Concat(Probe(MathA.Raster(cal.Output, 128, 84))).ToArray();
         }
         foreach (bool weighted in new[] { false, true })
         {

@@ -35,14 +35,14 @@ public static class LegacyBChecks
         dictonary["stretch"]=[stretch.Parameter!.Value,LegacyB.MathB.Median(stretched.Select(x=>x.I).ToArray()),stretched.SelectMany(x=>x.Values).Max(),stretched.Sum(x=>x.Values.Count(v=>v>1)),stretched[2630].R,stretched[2630].G,stretched[2630].B];
         var exposure=new LegacyB.ExposureModel{LongTime=1.7,Ratio=1/16.0};
         // Each of the three inputs adds two entries: the value, or -1 when it is null, then 1 or 0
-        // for Long, giving six in all.
-        dictonary["exposure"]=new[]{.1,2.0,20.0}.SelectMany(v=>{var item=exposure.Result(v)!.Value;return new[]{item.Value ?? -1.0,item.Long ?1.0:0.0};}).ToArray();
+        // for UsedShort, giving six in all.
+        dictonary["exposure"]=new[]{.1,2.0,20.0}.SelectMany(v=>{var item=exposure.Result(v)!.Value;return new[]{item.Value ?? -1.0,item.UsedShort ?1.0:0.0};}).ToArray();
         dictonary["grid"]=LegacyB.GridModel.Resample(LegacyB.GridModel.Input,64,1)!.Take(10).ToArray();
         var permutation=new LegacyB.PermutationModel{Operation=2};
         dictonary["permutation"]=permutation.Output.Select(x=>(double)x).ToArray();
         var sampling=new LegacyB.SamplingModel{Dither=true,Scale=4,Footprint=.3};
-        // Bins 20 to 29 give three entries each, with a null Count written as -1.
-        dictonary["sampling"]=sampling.Bins.Skip(20).Take(10).SelectMany(x=>new[]{x.Value,x.Count ?? -1.0,x.Mean}).ToArray();
+        // Bins 20 to 29 give three entries each, with a null Y written as -1.
+        dictonary["sampling"]=sampling.Bins.Skip(20).Take(10).SelectMany(x=>new[]{x.X,x.Y ?? -1.0,x.Weight}).ToArray();
         var scene=LegacyB.NeighbourhoodModel.Scene(96,64);
         var perturbation=LegacyB.NeighbourhoodModel.Perturbation(scene.Length);
         // Each sample is the scene plus 0.03 times the perturbation.
@@ -83,13 +83,13 @@ public static class LegacyBChecks
         var background=new LegacyB.BackgroundModel{Curved=false};foreach(int c in new[]{0,1})nearly(background.Model(c,.33,.72),background.Sky(.33,.72));background.Contaminated=true;cond(background.Model(1,.58,.52)>background.Sky(.58,.52),"contaminated sky removes signal");nearly(LegacyB.BackgroundModel.Basis(.37).Sum(),1);
         // For every family, the solved parameter must send .02 to .3 while keeping 0 and 1 fixed.
         foreach(int family in new[]{0,1,2}){double solution=LegacyB.StretchModel.Solve(family,.02,.3)!.Value;nearly(LegacyB.StretchModel.Map(family,solution,.02),.3);nearly(LegacyB.StretchModel.Map(family,solution,0),0);nearly(LegacyB.StretchModel.Map(family,solution,1),1);}cond(LegacyB.StretchModel.Solve(2,0,.3)is null,"zero median rejected");cond(LegacyB.StretchModel.Solve(1,.3,.2)is null,"darkening target rejected");
-        var clipped=LegacyB.ExposureModel.Recover(1,1,1,.1)!.Value;cond(clipped.Value is null,"both exposure clips remain missing");var longS=LegacyB.ExposureModel.Recover(1,.5,1,.1)!.Value;nearly(longS.Value!.Value,5);cond(!LegacyB.ExposureModel.Recover(.5,null,1,.1)!.Value.Long,"long unclipped chosen");cond(LegacyB.ExposureModel.Recover(1,.5,1,1)is null,"invalid exposure ratio rejected");
+        var clipped=LegacyB.ExposureModel.Recover(1,1,1,.1)!.Value;cond(clipped.Value is null,"both exposure clips remain missing");var longS=LegacyB.ExposureModel.Recover(1,.5,1,.1)!.Value;nearly(longS.Value!.Value,5);cond(!LegacyB.ExposureModel.Recover(.5,null,1,.1)!.Value.UsedShort,"long unclipped chosen");cond(LegacyB.ExposureModel.Recover(1,.5,1,1)is null,"invalid exposure ratio rejected");
         cond(LegacyB.GridModel.Resample(LegacyB.GridModel.Input,64,2)is null,"block averaging cannot enlarge");nearly(LegacyB.GridModel.Resample(LegacyB.GridModel.Input,8,2)!.Average(),LegacyB.GridModel.Input.Average());nearly(LegacyB.MathB.RMS(LegacyB.GridModel.Resample(LegacyB.GridModel.Input,32,1)!,LegacyB.GridModel.Input),0);cond(LegacyB.GridModel.Resample([1,double.NaN],2,1)is null,"nonfinite grid rejected");
         // Every operation from 0 to 5 must give a reordering of 0..23 whose dimensions still
         // multiply to 24.
         for(int operation=0;operation<6;operation++){var p=new LegacyB.PermutationModel{Operation=operation};cond(p.Output.OrderBy(x=>x).SequenceEqual(Enumerable.Range(0,24)),"permutation preserves every sample");cond(p.Width*p.Height==24,"permutation dimensions preserve population");}
         // The undithered count of empty bins is taken first, and dithering must lower it.
-        var samples=new LegacyB.SamplingModel{Scale=4,Footprint=.15};int empty=samples.Bins.Count(x=>x.Count is null);samples.Dither=true;cond(samples.Bins.Count(x=>x.Count is null)<empty,"dither adds coverage");cond(samples.Samples.Length==64,"sampling observation count fixed");
+        var samples=new LegacyB.SamplingModel{Scale=4,Footprint=.15};int empty=samples.Bins.Count(x=>x.Y is null);samples.Dither=true;cond(samples.Bins.Count(x=>x.Y is null)<empty,"dither adds coverage");cond(samples.Samples.Length==64,"sampling observation count fixed");
         // Bad dimensions must give an empty array, not null, since the result is dereferenced and
         // its length tested.
         nearly(LegacyB.NeighbourhoodModel.Kernel(2).Sum(),1);var constant=Enumerable.Repeat(.2,64).ToArray();nearly(LegacyB.MathB.RMS(constant,LegacyB.NeighbourhoodModel.Blur(constant,8,8,2)!),0);var n=LegacyB.NeighbourhoodModel.Scene(96,64);var blur=LegacyB.NeighbourhoodModel.Blur(n,96,64,2)!;nearly(LegacyB.MathB.RMS(n,LegacyB.NeighbourhoodModel.Enhance(n,blur,0)!),0);cond(LegacyB.NeighbourhoodModel.Blur(n,5,5,2)!.Length==0,"invalid blur dimensions rejected");

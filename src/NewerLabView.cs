@@ -1,5 +1,4 @@
 using System.Globalization;
-using Atlas.Core;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Collections;
@@ -38,6 +37,56 @@ public sealed class NewerLabView : StackPanel
     public bool IsComputing { get; private set; }
     public LabResult? LastResult => result;
     public string? Failure { get; private set; }
+
+    public NewerLabView(NewerLabSpec spec, string level)
+    {
+        this.spec = spec; this.level = level; Spacing = 12;
+        // The session is shared by both levels, so a value changed at one level shows at the other.
+        if (!Sessions.TryGetValue(spec.ID, out p!)) Sessions[spec.ID] = p = NewerLabs.Defaults(spec);
+        images = new WrapPanel { Orientation = Orientation.Horizontal };
+        metrics = new StackPanel { Spacing = 10 }; charts = new StackPanel { Spacing = 6 }; guide = new StackPanel { Spacing = 8 }; comparison = new StackPanel { Spacing = 6 };
+        status = AtlasLabs.Text("", 11);
+        Children.Add(AtlasLabs.Text(spec.Title, 17));
+        // Introductions hold a beginner entry, then an advanced one.
+        if (NewerLessonText.TrackIntroductions.TryGetValue(spec.ID, out var intro)) Children.Add(AtlasLabs.Text(intro[level == "advanced" ? 1 : 0], 13));
+        // Advanced controls are hidden at the beginner level, but their session values still feed Compute.
+        foreach (var c in spec.Controls.Where(c => level == "advanced" || !c.Advanced)) AddControl(c);
+        var actions = new WrapPanel { Orientation = Orientation.Horizontal };
+        // Each action writes the session, then syncs the controls without feedback and recomputes once.
+        void Add(string label, Action change) { var b = AtlasLabs.Button(label, () => { change(); SyncControls(); Refresh(); }); b.Margin = new Thickness(0, 0, 8, 8); actions.Children.Add(b); }
+        Add("Reset lab", () => { Sessions[spec.ID] = p = NewerLabs.Defaults(spec); RefreshGuide(); });
+        if (spec.ID == "masked-progression")
+        {
+            // Stage s of n is the fraction s/n; the engine rounds the fraction back to the same stage.
+            int Stage() => (int)Math.Round(p.V("stageFraction") * p.I("iterations"), MidpointRounding.AwayFromZero);
+            Add("Initial", () => p["stageFraction"] = 0);
+            Add("Previous stage", () => p["stageFraction"] = Math.Max(0, Stage() - 1) / (double)p.I("iterations"));
+            Add("Next stage", () => p["stageFraction"] = Math.Min(p.I("iterations"), Stage() + 1) / (double)p.I("iterations"));
+            Add("Final", () => p["stageFraction"] = 1);
+        }
+        // The engine shifts red by (1.2, −0.6) with gain 0.85 and blue by (−0.9, 0.8) with gain 1.12.
+        if (spec.ID == "channel-offset-gain")
+            Add("Apply known inverse example", () => { p["redX"] = -1.2; p["redY"] = .6; p["redGain"] = 1 / .85; p["blueX"] = .9; p["blueY"] = -.8; p["blueGain"] = 1 / 1.12; });
+        if (spec.ID == "comet-reference-frames")
+        {
+            int frames = (int)spec.Controls.First(c => c.Key == "selectedFrame").Maximum + 1;
+            // A second press stops the sequence; leaving the visual tree stops it too.
+            var play = AtlasLabs.Button("Play sequence", () =>
+            {
+                if (timer is { IsEnabled: true }) { timer.Stop(); return; }
+                if (timer is null) { timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(.6) }; timer.Tick += (_, _) => { p["selectedFrame"] = (p.I("selectedFrame") + 1) % frames; SyncControls(); Refresh(); }; }
+                timer.Start();
+            });
+            play.Margin = new Thickness(0, 0, 8, 8); actions.Children.Add(play);
+            DetachedFromVisualTree += (_, _) => timer?.Stop();
+        }
+        Children.Add(actions);
+        Children.Add(status); Children.Add(images); Children.Add(comparison); Children.Add(metrics); Children.Add(charts);
+        if (level == "beginner") Children.Add(guide);
+        foreach (var paragraph in NewerLessonText.Prose[spec.ID]) Children.Add(AtlasLabs.Text(paragraph, 12));
+        RefreshGuide();
+        Refresh();
+    }
 
     private void AddControl(LabControlSpec c)
     {
@@ -286,7 +335,7 @@ public sealed class NewerLabView : StackPanel
     {
         comparison.Children.Clear();
         if (result is null || result.Images.Count < 2) return;
-        NewerRaster left = result.Images[0];
+        NewerRaster left = result.Images[spec.ID == "restoration-psf" ? 1 : 0];
         NewerRaster right = spec.ID switch
         {
             "lrgb-luminance" => result.Images[2],

@@ -100,7 +100,7 @@ public sealed class Calibration
     /// </summary>
     public RGB Output(double x, double y) => Input(x, y).Map(v => (v - (SubtractTargetBias ? Bias : 0) - UsedDark) / (DivideFlat ? Flat(x, y) : 1));
 
-    public (double Rms, int Negative, double Minimum) Measure()
+    public (double Error, int Negative, double Minimum) Measure()
     {
         // Both rasters use the same 128 by 84 grid, so Zip pairs each output pixel with its truth
         // pixel.
@@ -108,7 +108,7 @@ public sealed class Calibration
         RGB[] truth = MathA.Raster(Truth, 128, 84).Pixels;
         double[] errors = output.Zip(truth).SelectMany(p => new[] { p.First.R - p.Second.R, p.First.G - p.Second.G, p.First.B - p.Second.B }).ToArray();
         double[] values = output.SelectMany(p => new[] { p.R, p.G, p.B }).ToArray();
-        // Rms spans all three channels of every pixel; Negative counts channel values below zero,
+        // Error spans all three channels of every pixel; Negative counts channel values below zero,
         // which a display clamp would hide.
         return (Math.Sqrt(errors.Average(v => v * v)), values.Count(v => v < 0), values.Min());
     }

@@ -123,7 +123,7 @@ public sealed class Integration
         // remove.
         return Enumerable.Range(0, BoundedCount).Select(i => Signal(x, y) + Math.Max(0, Noise) * Normal(seed + (ulong)(i + 1) * 104729) + (i == 0 && x > .26 && x < .30 && y > .62 && y < .67 ? .65 : 0)).ToArray();
     }
-    public (double Value, int Rejected) Combined(double[] values)
+    public (double Value, int Samples) Combined(double[] values)
     {
         if (values.Length == 0) return (0, 0);
         var sorted = values.Order().ToArray(); int n = values.Length; double median = n % 2 == 1 ? sorted[n / 2] : (sorted[n / 2 - 1] + sorted[n / 2]) / 2;

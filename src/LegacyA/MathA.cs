@@ -22,7 +22,7 @@ public static class MathA
         int w = Math.Clamp(width, 2, 512), h = Math.Clamp(height, 2, 512);
         return new(w, h, Enumerable.Range(0, w*h).Select(i => f((i % w) / (double)(w-1), (i / w) / (double)(h-1))).ToArray());
     }
-    public static Plane? FitPlane((double X, double Y, double Value)[] samples)
+    public static Plane? FitPlane(params (double X, double Y, double Value)[] samples)
     {
         if (samples.Length < 3 || samples.Any(p => !double.IsFinite(p.X) || !double.IsFinite(p.Y) || !double.IsFinite(p.Value))) return null;
         // Normal equations for value = c0 + c1*x + c2*y, as a 3x4 augmented matrix.

@@ -193,7 +193,7 @@ public sealed class PSFModel {
     /// <summary>Elliptical Gaussian or Moffat envelope.</summary>
     public double Value(double x,double y,bool? gaussian=null){if(!Valid||!double.IsFinite(x)||!double.IsFinite(y))return 0;double a=Angle*Math.PI/180,u=x*Math.Cos(a)+y*Math.Sin(a),v=-x*Math.Sin(a)+y*Math.Cos(a),s=gaussian??Gaussian?Sigma:Alpha,r=Math.Pow(u/s,2)+Math.Pow(v/(s*Ratio),2);return gaussian??Gaussian?Math.Exp(-.5*r):Math.Pow(1+r,-Beta);}
     /// <summary>151 samples along the major axis from 0 to 15 in steps of 0.1.</summary>
-    public double[] Profile(bool gaussian)=>Enumerable.Range(0,151).Select(i=>Value(i/10.0*Math.Cos(Angle*Math.PI/180),i/10.0*Math.Sin(Angle*Math.PI/180),gaussian)).ToArray();
+    public double[] Profile(bool? gaussian=null)=>Enumerable.Range(0,151).Select(i=>Value(i/10.0*Math.Cos(Angle*Math.PI/180),i/10.0*Math.Sin(Angle*Math.PI/180),gaussian)).ToArray();
     /// <summary>Analytic volume under the profile.</summary>
     public double Area=>Valid?(Gaussian?2*Math.PI*Sigma*Sigma*Ratio:Math.PI*Alpha*Alpha*Ratio/(Beta-1)):0;
 }

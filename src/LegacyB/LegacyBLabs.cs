@@ -298,7 +298,7 @@ public static class LegacyBLabs
                         var radiance = MathB.Raster((x, y) => MathB.Grey(ExposureModel.Scene(x, y)), 128, 84).Select(x => x.R).ToArray();
                         // .Value throws on an empty nullable. Result has to return an entry for
                         // every radiance sample here, even if that entry's own value is missing.
-                        var longSamples = radiance.Select(v => m.Result(v)!.Value).ToArray();
+                        (double? value, bool recovered)[] longSamples = radiance.Select(v => m.Result(v)!.Value).ToArray();
                         // The log display maps radiance 0 to 0 and 12 to 1, using ln(1 +
                         // v)/ln(13). Pixels with no selected value are painted pure red.
                         output.Children.Add(LabBUI.Gallery(

@@ -35,7 +35,7 @@ public sealed record LicenseSnapshot(
     DateTimeOffset? ValidUntil)
 {
     /// <summary>
-    /// Busy whenever any operation other than None is set, whatever the Status or Failure.
+    /// Busy whenever any operation other than Idle is set, whatever the Status or Failure.
     /// </summary>
-    public bool IsBusy => Operation != LicenseOperation.None;
+    public bool IsBusy => Operation != LicenseOperation.Idle;
 }
