@@ -3,7 +3,7 @@ using Avalonia; using Avalonia.Automation; using Avalonia.Controls; using Avalon
 namespace Atlas.Windows.LegacyB;
 public static class LabBUI {
  public static Control Raster(string title,Pixel[] values,int w=128,int h=84,bool nearest=false)
-  {NewerRasterView view=new(new NewerRaster(title,w,h,values.Select(p=>new NewerRGB(p.R,p.G,p.B)).ToArray()),300);if(!nearest)RenderOptions.SetBitmapInterpolationMode(view,Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality);return UI.Stack(UI.Text(title,12,true),view);}
+  {NewerRasterView view=new(new NewerRaster(title,w,h,values.Select(p=>new NewerRGB(p.R,p.G,p.B)).ToArray()),300){HorizontalAlignment=HorizontalAlignment.Left};if(!nearest)RenderOptions.SetBitmapInterpolationMode(view,Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality);return UI.Stack(UI.Text(title,12,true),view);}
  public static Control Grey(string title,double[] values,int w,int h)
   =>Raster(title,values.Select(MathB.Grey).ToArray(),w,h);
  public static Control Gallery(params Control[] panels){WrapPanel p=new(){Orientation=Orientation.Horizontal};foreach(Control c in panels){c.Width=300;c.Margin=new(0,0,12,10);p.Children.Add(c);}return p;}

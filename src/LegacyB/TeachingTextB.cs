@@ -82,6 +82,6 @@ public static class TeachingTextB
             "", "",
             "A value exactly equal to the threshold is selected, because only values below it become zero.",
             "With RGB values each channel is compared separately, so one pixel can be selected in red but not in blue.",
-            "A soft ramp is a different operation that keeps transition values instead of a hard boundary."],
+            "Moving the threshold only changes which values turn white; it never finds where an object really ends."],
     };
 }

@@ -22,10 +22,11 @@ public class LabTests
     {
         Assert.True(NewerInvariantChecks.Run() > 0);
         var host = new Window { Width = 1000, Height = 760, RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Light };
+        var folder = Path.Combine(Path.GetTempPath(), "atlas-newer-" + Guid.NewGuid().ToString("N"));
         host.Show();
         try
         {
-            var receipts = await NewerUiChecks.RunAsync(host, Path.Combine(Path.GetTempPath(), "atlas-newer-" + Guid.NewGuid().ToString("N")));
+            var receipts = await NewerUiChecks.RunAsync(host, folder);
             Assert.Equal(2 * NewerLabs.Specs.Count, receipts.Length);
             Assert.All(receipts, r => Assert.True(r.ResetEquivalent && r.GuideStep == (r.Level == "beginner")));
             // Restoration's before/after compares the blurred observation, not the known truth.
@@ -35,6 +36,6 @@ public class LabTests
             while (view.IsComputing) await Task.Delay(10);
             Assert.Contains(view.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Classical RL restoration left · Blurred observation right");
         }
-        finally { host.Close(); }
+        finally { host.Close(); Directory.Delete(folder, true); }
     }
 }
