@@ -8,9 +8,11 @@ using Xunit;
 namespace Atlas.Windows.Tests;
 
 /// <summary>The built PublicPayload/ beside the tests, as the app opens it beside its executable.</summary>
-public class PayloadTests
+public class PayloadTests : IDisposable
 {
     static readonly string Payload = Path.Combine(AppContext.BaseDirectory, "PublicPayload");
+    readonly List<string> copies = new();
+    public void Dispose() { foreach (var dir in copies) Directory.Delete(dir, true); }
 
     [AvaloniaFact]
     public void ContentChecksPassOnThePayload()
@@ -64,9 +66,9 @@ public class PayloadTests
         Assert.Contains("contract", Assert.Throws<InvalidDataException>(() => new CatalogueStore(contract)).Message);
     }
 
-    static string Copy()
+    string Copy()
     {
-        var dir = Directory.CreateTempSubdirectory("atlas-payload-").FullName;
+        var dir = Directory.CreateTempSubdirectory("atlas-payload-").FullName; copies.Add(dir);
         foreach (var file in Directory.GetFiles(Payload, "*", SearchOption.AllDirectories))
         { var target = Path.Combine(dir, Path.GetRelativePath(Payload, file)); Directory.CreateDirectory(Path.GetDirectoryName(target)!); File.Copy(file, target); }
         return dir;
