@@ -104,7 +104,7 @@ public class WorkspaceTests
         Search(w).Text = "BN"; Dispatcher.UIThread.RunJobs();
         Assert.Equal("process-backgroundneutralization", Rows(w)[0].Id);
         Search(w).Text = "Star"; Dispatcher.UIThread.RunJobs();
-        Assert.True(Rows(w).Count > 1); Assert.True(Find(w, "All Tools").Classes.Contains("selected"));
+        Assert.True(Rows(w).Count > 1); Assert.Contains("selected", Find(w, "All Tools").Classes);
         Key(Search(w), Avalonia.Input.Key.Down); Key(Search(w), Avalonia.Input.Key.Down);
         Assert.Equal(1, Results(w).SelectedIndex); Assert.Contains(Rows(w)[1].Name, Texts(w));
         Key(Search(w), Avalonia.Input.Key.Enter); Settle(w); Assert.Contains(Rows(w)[1].Name, Texts(w));
@@ -142,7 +142,7 @@ public class WorkspaceTests
         foreach (var (chapter, expected) in new[] { ("Understand", "Related learning"), ("Interface", "Screenshot zoom"), ("How to use", "How to use"), ("Tips and Tricks", "Tips and Tricks"), ("Workflow", "Related learning"), ("Learn more", "PixInsight Forum"), ("Interactive Lab", "Interactive Lab") })
         {
             Click(w, chapter); Settle(w); NoError(w);
-            Assert.True(Find(w, chapter).Classes.Contains("selected"), chapter);
+            Assert.Contains("selected", Find(w, chapter).Classes);
             Assert.True(Texts(w).Contains(expected) || All(w).Any(c => AutomationProperties.GetName(c) == expected), chapter);
         }
     }
@@ -154,7 +154,7 @@ public class WorkspaceTests
         foreach (var (chapter, expected) in new[] { ("Guide", "StarMask"), ("Parameters", "Parameter reference"), ("Related", "Related"), ("Resources", "Resources"), ("Notes", "Notes"), ("Sources", "Sources") })
         {
             Click(w, chapter); Settle(w); NoError(w);
-            Assert.True(Find(w, chapter).Classes.Contains("selected"), chapter);
+            Assert.Contains("selected", Find(w, chapter).Classes);
             Assert.Contains(Texts(w), t => t.Contains(expected));
         }
         Click(w, "Sources"); Assert.Contains(Texts(w), t => t.StartsWith("Historical source citation"));
@@ -178,7 +178,7 @@ public class WorkspaceTests
         Click(w, "Terms"); var terms = Texts(Owned(w, "Terms"));
         Assert.Contains("Linear image", terms); Assert.Contains("Background reference", terms); Assert.DoesNotContain("Target background", terms);
         Click(w, "ADVANCED");
-        Assert.True(Find(w, "ADVANCED").Classes.Contains("selected")); Assert.False(Has(w, "Terms"));
+        Assert.Contains("selected", Find(w, "ADVANCED").Classes); Assert.False(Has(w, "Terms"));
         Assert.DoesNotContain("Makes the sky background neutral grey by matching the three colour channels.", Texts(w));
         Assert.Equal("advanced", new UserLibrary(user).LearningLevel);
     }
@@ -312,6 +312,6 @@ public class WorkspaceTests
         Click(w, "ADVANCED"); Click(w, "Workflow"); w.Close();
         var again = Open(user);
         Assert.Equal("process-backgroundneutralization", ((ToolSummary)Results(again).SelectedItem!).Id);
-        Assert.True(Find(again, "ADVANCED").Classes.Contains("selected")); Assert.True(Find(again, "Workflow").Classes.Contains("selected"));
+        Assert.Contains("selected", Find(again, "ADVANCED").Classes); Assert.Contains("selected", Find(again, "Workflow").Classes);
     }
 }
