@@ -127,7 +127,7 @@ public class WorkspaceTests
     [AvaloniaFact]
     public void FiltersNarrowTheListAndClearFiltersRestoresIt()
     {
-        var w = Open(NewFolder()); var total = Rows(w).Count; Click(w, "All Tools"); total = Rows(w).Count;
+        var w = Open(NewFolder()); Click(w, "All Tools"); var total = Rows(w).Count;
         Click(w, "Filters"); var dialog = Owned(w, "Filters");
         All(dialog).OfType<ComboBox>().First(c => c.Items.Contains("script")).SelectedItem = "script"; Dispatcher.UIThread.RunJobs();
         Assert.NotEmpty(Rows(w)); Assert.All(Rows(w), t => Assert.Equal("script", t.Kind));
