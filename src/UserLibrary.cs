@@ -26,10 +26,10 @@ public sealed class UserLibrary
     /// <summary>Newest first, each id once.</summary>
     public IReadOnlyList<string> RecentIDs => data.RecentIDs;
 
-    /// <summary>Null keeps the library beside the licence record, in LocalApplicationData/AstroProcessAtlas-Windows.</summary>
+    /// <summary>Null keeps the library beside the licence record, in the folder that holds its Licensing folder.</summary>
     public UserLibrary(string? directory)
     {
-        path = Path.GetFullPath(Path.Combine(directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AstroProcessAtlas-Windows"), "user-library.json"));
+        path = Path.GetFullPath(Path.Combine(directory ?? Path.GetDirectoryName(Path.GetDirectoryName(Licensing.LicenseRegistrationStore.Default().FilePath))!, "user-library.json"));
         if (!File.Exists(path)) return;
         try { data = JsonSerializer.Deserialize<Stored>(File.ReadAllText(path)) ?? throw new InvalidDataException(); }
         catch { data = new(); corrupt = true; PersistenceError = "Your saved library could not be read. It has been left untouched; back it up and recover to start afresh."; }

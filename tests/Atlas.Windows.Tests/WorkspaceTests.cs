@@ -48,7 +48,7 @@ public class WorkspaceTests
     static List<ToolSummary> Rows(Window w) => Results(w).ItemsSource!.Cast<ToolSummary>().ToList();
     static TextBox Search(Window w) => All(w).OfType<TextBox>().First(t => t.PlaceholderText == "Search tools, aliases, problems");
     static Window Owned(Window w, string title) => w.OwnedWindows.Last(x => x.Title == title);
-    static void NoError(Window w) => Assert.DoesNotContain(w.OwnedWindows, x => x.Title == "AstroProcess Atlas");
+    static void NoError(Window w) => Assert.DoesNotContain(w.OwnedWindows, x => x.Title == w.Title);
     /// <summary>Opens a tool through the search box and Enter, as a reader does.</summary>
     static void OpenTool(Window w, string name)
     {
@@ -63,14 +63,14 @@ public class WorkspaceTests
     {
         var window = new MainWindow([]); window.Show(); Settle(window);
         Assert.IsType<ProductionAccessView>(window.Content);
-        Assert.Contains("Welcome to BelveLia Atlas", Texts(window));
+        Assert.Contains(Texts(window), t => t.StartsWith("Activate your Windows license to open the app."));
         Assert.False(Find(window, "Activate license").IsEnabled);
         All(window).OfType<TextBox>().First().Text = "KEY-1234"; Dispatcher.UIThread.RunJobs();
         Assert.True(Find(window, "Activate license").IsEnabled);
         Assert.DoesNotContain(All(window), c => c.Classes.Contains("catalogue"));
         window.Close();
         var notice = new MainWindow(["--payload", Payload]);
-        Assert.Contains("Launch AstroProcess Atlas normally", Texts(notice));
+        Assert.Contains("This distribution does not accept development or test launch options.", Texts(notice));
         Assert.IsNotType<ProductionAccessView>(notice.Content);
     }
 
