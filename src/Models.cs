@@ -32,6 +32,6 @@ public static class J
 {
     public static string Text(JsonNode? node, string key, string fallback = "") => node is JsonObject o && o[key] is { } value ? value.ToString() : fallback;
     public static JsonObject Object(string? json) => (json == null ? null : JsonNode.Parse(json)) as JsonObject ?? new JsonObject();
-    public static JsonArray Array(JsonNode? node, string key) => node is JsonObject o && o[key] is JsonArray array ? array : new JsonArray();
+    public static JsonArray Array(JsonNode? node, string key) => UI.A(node, key);
     public static List<string> Strings(JsonNode? node, string key) => Array(node, key).Where(x => x != null).Select(x => x!.ToString()).ToList();
 }
