@@ -90,8 +90,8 @@ public static class DiscoveryViews {
       // leaves the list empty, and at most 12 matches are shown.
       search.TextChanged += delegate { results.Children.Clear(); if (!string.IsNullOrWhiteSpace(search.Text)) foreach (var item in store.Browse(null, search.Text, "relevance").Take(12)) Add(item, results); };
       // Return opens the top relevance match from a fresh query, not a button from the list shown.
-      // Nothing opens when there is no match.
-      search.KeyDown += delegate (object? _, KeyEventArgs e) { if (e.Key == Key.Return) { var first = store.Browse(null, search.Text ?? "", "relevance").FirstOrDefault(); if (first != null) openTool(first.Id); } };
+      // Nothing opens when there is no match or the box is blank.
+      search.KeyDown += delegate (object? _, KeyEventArgs e) { if (e.Key == Key.Return && !string.IsNullOrWhiteSpace(search.Text)) { var first = store.Browse(null, search.Text ?? "", "relevance").FirstOrDefault(); if (first != null) openTool(first.Id); } };
       root.Children.Add(search); root.Children.Add(results);
       root.Children.Add(ArticleRenderer.Label("Browse offline. Follow source links when you need the original reference.", 12));
       // The passed label is only a placeholder. The button content is replaced with a name and

@@ -206,7 +206,7 @@ public sealed class NewerLabView : StackPanel
         guide.Children.Add(AtlasLabs.Text(steps[step], 13));
         var nav = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         // Moving between steps rebuilds only the guide. No recomputation is started.
-        var previous = AtlasLabs.Button("Previous step", () => { p["guidedStep"] = Math.Max(0, p.I("guidedStep") - 1); RefreshGuide(); });
+        var previous = AtlasLabs.Button("Previous step", () => { p["guidedStep"] = Math.Max(0, step - 1); RefreshGuide(); });
         var next = AtlasLabs.Button("Next step", () => { p["guidedStep"] = Math.Min(steps.Length - 1, p.I("guidedStep") + 1); RefreshGuide(); });
         previous.IsEnabled = step > 0; next.IsEnabled = step < steps.Length - 1;
         nav.Children.Add(previous); nav.Children.Add(next); guide.Children.Add(nav);

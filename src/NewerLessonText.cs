@@ -46,10 +46,6 @@ public static class NewerLessonText
             "In the RGGB scene, each displayed grey sample measures one synthetic colour response. Matching sites uses offsets of two pixels in each direction; the two green site classes remain separate. Compare with cross-site neighbours to see why a colour mosaic needs deliberate sampling geometry.",
             "For each site, m = median(neighbours), s = max(0.012, 1.4826 × median(|neighbour − m|)). Detect selected hot/cold sites when v − m is respectively greater than k·s or less than −k·s, with k = 12 − 11.3 × sensitivity. Replace by (1−amount)·v + amount·m. Edges use only available neighbours; fewer than three disables detection. These constants define this exercise and are not native settings.",
             "A lower error at known injected defects does not excuse damage elsewhere. At Amount zero, the classification mask remains visible while the output is unchanged. This toy omits master-dark and defect-list strategies and the native classifier's additional star-protection predicates.",
-            "1. Observe the original: distinguish isolated defects from the broader stars.",
-            "3. Select Difference and show the mask. Check which intact samples changed.",
-            "4. Turn off hot or cold detection. Notice the corresponding defects left behind.",
-            "5. Reset. In PixInsight, inspect real stars and known defects in the correction map before accepting a correction; more detected sites is not automatically better.",
             "Use the process walkthrough for actual CosmeticCorrection controls and file handling. This experiment teaches the sensitivity trade-off, not a transferable numeric recipe.",
         ],
         ["lrgb-luminance"] =

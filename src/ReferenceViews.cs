@@ -91,9 +91,9 @@ public static class ReferenceViews {
             // tool named "grep" with guide "# grep\nText" renders "Text".
             if (d.Guide.Length > 0) { var intro = "# " + d.Name + "\n"; content.Children.Add(ArticleRenderer.Markdown(d.Guide.StartsWith(intro) ? d.Guide[intro.Length..] : d.Guide, openLink)); }
             else { DirectoryUI.Heading(content, "Overview"); content.Children.Add(ArticleRenderer.Label(J.Text(d.Record, "purpose", J.Text(d.Record, "description")), 13, false)); content.Children.Add(ArticleRenderer.Label("A practical guide has not yet been documented for this entry.", 12, false));
-                // Description is shown separately only when it differs from the purpose that was
-                // already printed.
-                if (J.Text(d.Record, "description") != J.Text(d.Record, "purpose")) DirectoryUI.Field(content, "Description", J.Text(d.Record, "description"));
+                // Description is shown separately only when it differs from the overview text that
+                // was already printed.
+                if (J.Text(d.Record, "description") != J.Text(d.Record, "purpose", J.Text(d.Record, "description"))) DirectoryUI.Field(content, "Description", J.Text(d.Record, "description"));
                 // A section appears only when its array has items. Each item renders as a one-line
                 // Markdown bullet.
                 foreach (var (key, title) in new[] { ("use_cases", "When to use"), ("prerequisites", "Prerequisites"), ("recommended_settings", "Recorded recommendations"), ("tips", "Practical tips"), ("mistakes", "Common mistakes"), ("limitations", "Limitations") }) if (J.Array(d.Record, key).Count > 0) { DirectoryUI.Heading(content, title); foreach (var item in J.Strings(d.Record, key)) content.Children.Add(ArticleRenderer.Markdown("- " + item, openLink)); } if (J.Text(d.Record, "usage").Length > 0) { DirectoryUI.Heading(content, "How to use"); content.Children.Add(ArticleRenderer.Markdown(J.Text(d.Record, "usage"), openLink)); }

@@ -150,9 +150,9 @@ public static class ResourceViews
         }
         if (eligible.Count == 0)
         {
-            // The "none" message appears only when there is no eligible homepage or repository
-            // either.
-            if (!(new[] { d.Provenance["homepage"], d.Provenance["repository"] }).Any(n => n != null && policy.Eligible(J.Text(n, "url"), d.Id, J.Text(n, "label")))) p.Children.Add(ArticleRenderer.Label("No external resources listed."));
+            // The "none" message appears only when no official link is shown either, and only
+            // external tools show them.
+            if (J.Text(d.Provenance, "distribution") != "external" || !(new[] { d.Provenance["homepage"], d.Provenance["repository"] }).Any(n => n != null && policy.Eligible(J.Text(n, "url"), d.Id, J.Text(n, "label")))) p.Children.Add(ArticleRenderer.Label("No external resources listed."));
         }
         else
         {

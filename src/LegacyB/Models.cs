@@ -201,9 +201,9 @@ public sealed class BackgroundModel
         return sum;
     }
     /// <summary>
-    /// Adding back .04 restores the constant sky pedestal so corrected levels match Truth.
+    /// The model already holds the constant sky pedestal, so subtracting it leaves levels that match Truth.
     /// </summary>
-    public Pixel Corrected(int method,double x,double y)=>Input(x,y).Map(v=>v-Model(method,x,y)+.04);
+    public Pixel Corrected(int method,double x,double y)=>Input(x,y).Map(v=>v-Model(method,x,y));
 }
 public sealed class StretchModel
 {

@@ -14,6 +14,9 @@ public class LabTests
         Assert.True(AtlasLabChecks.Run() > 0);
         Assert.True(LegacyAChecks.Run() > 0);
         Assert.True(LegacyBChecks.Run() > 0);
+        // A flat, uncontaminated glow is a plane, so the plane correction gives back the scene.
+        var background = new LegacyB.BackgroundModel { Curved = false };
+        Assert.Equal(background.Truth(.3, .7).R, background.Corrected(0, .3, .7).R, 9);
     }
 
     /// <summary>The newer labs' invariants and control sweeps at both levels, in a shown window as the diagnostics run them.</summary>
