@@ -70,18 +70,18 @@ public sealed class MainWindow : Window
     private Control InitializeWorkspace(string[] args)
     {
         // Preserve an explicit payload selection; normal use reads the immutable payload beside the executable.
-        string? bundledPayload(string key)
+        string? argumentAfter(string key)
         {
             // Returns the argument after key, or null when the key is absent or is the last
             // argument.
             int i = Array.IndexOf(args, key);
             return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
         }
-        payload = bundledPayload("--payload") ?? Path.Combine(AppContext.BaseDirectory, "PublicPayload");
+        payload = argumentAfter("--payload") ?? Path.Combine(AppContext.BaseDirectory, "PublicPayload");
         try
         {
             store = new CatalogueStore(payload);
-            library = new UserLibrary(bundledPayload("--user-data"));
+            library = new UserLibrary(argumentAfter("--user-data"));
             // Without a stored navigation the workspace starts at "home".
             level = library.LearningLevel; chapter = library.LearningSection; sort = library.SortOrder; navigation = library.Navigation ?? "home";
             // Values that fail to parse become null, meaning no filter. The last two positions are
@@ -209,7 +209,7 @@ public sealed class MainWindow : Window
             if (e.Key == Avalonia.Input.Key.F) { search.Focus(); e.Handled = true; }
             if (e.Key == Avalonia.Input.Key.K) { QuickLookup(); e.Handled = true; }
         };
-        var diagnostics = bundledPayload("--diagnostics");
+        var diagnostics = argumentAfter("--diagnostics");
         if (diagnostics != null) Opened += async (_, _) => await Diagnostics(diagnostics);
         SetAppearance(); Reload();
         // A remembered tool is reopened without touching history. Otherwise Navigate runs, which
