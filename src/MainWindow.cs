@@ -169,13 +169,13 @@ public sealed class MainWindow : Window
             // The summary is looked up per row, so it follows the current learning level and falls
             // back to the tool description.
             var detail = store.Detail(t.Id);
-            var row = UI.T(detail?.Article?["learning_tracks"]?[level], "summary");
-            if (row == "") row = t.Description ?? "";
+            var summary = UI.T(detail?.Article?["learning_tracks"]?[level], "summary");
+            if (summary == "") summary = t.Description ?? "";
             var line = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 6 };
             var name = UI.Text(t.Name + (library.Favorites.Contains(t.Id) ? "  ★" : ""), 13, true); name.MaxLines = 1; name.TextTrimming = TextTrimming.CharacterEllipsis;
             line.Children.Add(name);
             if (t.Distribution == "external") { var badge = new Border { Child = UI.Secondary("External", 10), Padding = new(5, 2), CornerRadius = new(4) }; badge.Classes.Add("subtle"); Grid.SetColumn(badge, 1); line.Children.Add(badge); }
-            var text = new TextBlock { Text = row, FontSize = 12, Opacity = 0.7, TextWrapping = TextWrapping.Wrap, MaxLines = 2, TextTrimming = TextTrimming.CharacterEllipsis };
+            var text = new TextBlock { Text = summary, FontSize = 12, Opacity = 0.7, TextWrapping = TextWrapping.Wrap, MaxLines = 2, TextTrimming = TextTrimming.CharacterEllipsis };
             // Only the first category is shown, and empty parts are dropped from the joined line.
             var meta = UI.Text(string.Join(" · ", new[] { System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(t.Kind), t.Origin == "unknown" ? "Origin unknown" : TitleCase(t.Origin), store.Taxonomy("category").FirstOrDefault(c => c.Id == t.Categories.FirstOrDefault())?.Label }.Where(v => !string.IsNullOrEmpty(v))), 10);
             var card = UI.Stack(line, text, meta); card.Spacing = 5; card.Margin = new(0, 2);
