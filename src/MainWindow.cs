@@ -335,7 +335,7 @@ public sealed class MainWindow : Window
             "infrastructure_reference" => "Infrastructure reference",
             _ => ""
         }; if (contentKindText != "") stack.Children.Add(UI.Text(contentKindText, 11, true));
-        var title2 = new DockPanel();
+        var titleLine = new DockPanel();
         // Declared before assignment so the click handler can update its own button.
         Button fav = null!;
         fav = UI.Button(library.Favorites.Contains(id) ? "★" : "☆", () =>
@@ -347,8 +347,8 @@ public sealed class MainWindow : Window
             Reload();
         });
         AutomationProperties.SetName(fav, library.Favorites.Contains(id) ? "Remove Favourite" : "Add Favourite");
-        DockPanel.SetDock(fav, Dock.Right); title2.Children.Add(fav); title2.Children.Add(UI.Text(title, 26, true));
-        stack.Children.Add(title2);
+        DockPanel.SetDock(fav, Dock.Right); titleLine.Children.Add(fav); titleLine.Children.Add(UI.Text(title, 26, true));
+        stack.Children.Add(titleLine);
         var provenance = loaded.Provenance; var distribution = UI.T(provenance, "distribution");
         if (distribution == "external") stack.Children.Add(UI.Text("External", 11, true));
         else if (distribution == "unresolved") stack.Children.Add(UI.Text("Distribution unresolved", 11, true));
