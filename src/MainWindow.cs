@@ -725,11 +725,11 @@ public sealed class MainWindow : Window
                 }
                 finally { hostWindow.Close(); }
             }
-            foreach (var (id, rung, p) in new[] { ("process-acdnr", "beginner", "understand"), ("process-backgroundneutralization", "beginner", "understand"), ("process-backgroundneutralization", "beginner", "interface"), ("process-backgroundneutralization", "beginner", "interactive-lab"), ("script-batchformatconversion", "advanced", "interactive-lab"), ("process-pixelmath", "advanced", "understand") })
+            foreach (var (id, shotLevel, shotChapter) in new[] { ("process-acdnr", "beginner", "understand"), ("process-backgroundneutralization", "beginner", "understand"), ("process-backgroundneutralization", "beginner", "interface"), ("process-backgroundneutralization", "beginner", "interactive-lab"), ("script-batchformatconversion", "advanced", "interactive-lab"), ("process-pixelmath", "advanced", "understand") })
             {
                 // Level and chapter are set before OpenTool so the render uses them. Passing false
                 // keeps these openings out of the back history.
-                level = rung; chapter = p; OpenTool(id, false); await Task.Delay(400); UpdateLayout();
+                level = shotLevel; chapter = shotChapter; OpenTool(id, false); await Task.Delay(400); UpdateLayout();
                 // The bitmap matches the window's current size at 96 DPI.
                 using var scaled = new Avalonia.Media.Imaging.RenderTargetBitmap(new Avalonia.PixelSize((int)Bounds.Width, (int)Bounds.Height), new(96, 96));
                 scaled.Render(this); scaled.Save(Path.Combine(directory, id + "-" + level + "-" + chapter + ".png"), new Avalonia.Media.Imaging.PngBitmapEncoderOptions());
