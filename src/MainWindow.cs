@@ -731,16 +731,16 @@ public sealed class MainWindow : Window
                 // keeps these openings out of the back history.
                 level = shotLevel; chapter = shotChapter; OpenTool(id, false); await Task.Delay(400); UpdateLayout();
                 // The bitmap matches the window's current size at 96 DPI.
-                using var scaled = new Avalonia.Media.Imaging.RenderTargetBitmap(new Avalonia.PixelSize((int)Bounds.Width, (int)Bounds.Height), new(96, 96));
-                scaled.Render(this); scaled.Save(Path.Combine(directory, id + "-" + level + "-" + chapter + ".png"), new Avalonia.Media.Imaging.PngBitmapEncoderOptions());
+                using var bitmap = new Avalonia.Media.Imaging.RenderTargetBitmap(new Avalonia.PixelSize((int)Bounds.Width, (int)Bounds.Height), new(96, 96));
+                bitmap.Render(this); bitmap.Save(Path.Combine(directory, id + "-" + level + "-" + chapter + ".png"), new Avalonia.Media.Imaging.PngBitmapEncoderOptions());
             }
             if (extendedDiagnostics) foreach (var theme in new[] { Avalonia.Styling.ThemeVariant.Light, Avalonia.Styling.ThemeVariant.Dark })
             {
                 // Both theme shots use a fixed 1080×720 window at the beginner Understand chapter.
                 RequestedThemeVariant = theme; Width = 1080; Height = 720; level = "beginner"; chapter = "understand";
                 OpenTool("process-acdnr", false); await Task.Delay(300); UpdateLayout();
-                using var scaled = new Avalonia.Media.Imaging.RenderTargetBitmap(new Avalonia.PixelSize((int)Bounds.Width, (int)Bounds.Height), new(96, 96));
-                scaled.Render(this); scaled.Save(Path.Combine(directory, "compact-" + theme + ".png"), new Avalonia.Media.Imaging.PngBitmapEncoderOptions());
+                using var bitmap = new Avalonia.Media.Imaging.RenderTargetBitmap(new Avalonia.PixelSize((int)Bounds.Width, (int)Bounds.Height), new(96, 96));
+                bitmap.Render(this); bitmap.Save(Path.Combine(directory, "compact-" + theme + ".png"), new Avalonia.Media.Imaging.PngBitmapEncoderOptions());
             }
             receipt["status"] = "passed";
         }
