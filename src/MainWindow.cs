@@ -654,8 +654,8 @@ public sealed class MainWindow : Window
             // Index 0 is the "All" entry and maps to null, meaning no filter.
             picker.SelectionChanged += (_, _) => { set(picker.SelectedIndex == 0 ? null : picker.SelectedItem?.ToString()); Reload(); };
             var row = new Grid { ColumnDefinitions = new("110,*"), ColumnSpacing = 10 };
-            var lab = UI.Text(label); lab.VerticalAlignment = VerticalAlignment.Center;
-            row.Children.Add(lab);
+            var caption = UI.Text(label); caption.VerticalAlignment = VerticalAlignment.Center;
+            row.Children.Add(caption);
             Grid.SetColumn(picker, 1); picker.HorizontalAlignment = HorizontalAlignment.Stretch;
             row.Children.Add(picker);
             p.Children.Add(row);
