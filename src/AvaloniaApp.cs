@@ -81,17 +81,17 @@ public static class PresentationChecks
         Check(!Descendants(popup).OfType<Image>().Any(), "Markdown creates no remote image control");
 
         var interfaceCatalog = JsonNode.Parse(File.ReadAllText(Path.Combine(payloadDirectory, "interface-catalogue.json")))!;
-        foreach (var box in interfaceCatalog["guides"]!.AsArray())
-            foreach (var hotspot in ArticleRenderer.Items(box?["controls"]))
+        foreach (var guide in interfaceCatalog["guides"]!.AsArray())
+            foreach (var hotspot in ArticleRenderer.Items(guide?["controls"]))
             {
                 var region = hotspot!["region"]!;
-                var point = new Rect(region["x"]!.GetValue<double>(), region["y"]!.GetValue<double>(),
+                var bounds = new Rect(region["x"]!.GetValue<double>(), region["y"]!.GetValue<double>(),
                     region["width"]!.GetValue<double>(), region["height"]!.GetValue<double>());
                 foreach (var zoom in new double[] { 1, 5 })
                 {
                     // Each catalogue region is checked at 640x480 and at 3200x2400. The 0.01 slack
                     // absorbs rounding at the right and bottom edges.
-                    var shown = InterfaceGeometry.Project(point, new Size(640 * zoom, 480 * zoom));
+                    var shown = InterfaceGeometry.Project(bounds, new Size(640 * zoom, 480 * zoom));
                     Check(shown.Right <= 640 * zoom + .01 && shown.Bottom <= 480 * zoom + .01, "real hotspot remains on image");
                 }
                 hotspotRegions++;
