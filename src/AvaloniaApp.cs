@@ -28,7 +28,7 @@ public static class PresentationChecks
         // The tolerance of 1e-8 absorbs floating-point error in the expected geometry values.
         void Near(double actual, double expected, string message) => Check(Math.Abs(actual - expected) < .00000001, message);
 
-        int documents = 0, blocks = 0, hotspotRegions = 0;
+        int renderedSections = 0, blocks = 0, hotspotRegions = 0;
         var viewport = new Size(1000, 500);
         var fitOne = InterfaceGeometry.Fit(viewport, new Size(600, 400), 1);
         // A 600x400 image in a 1000x500 viewport at zoom 1 is expected to give 600x300.
@@ -120,7 +120,7 @@ public static class PresentationChecks
             foreach (var renderedSection in sections.OfType<JsonObject>())
             {
                 Check(ArticleRenderer.Section(renderedSection, _ => throw new InvalidOperationException("Content loading opened link")) is not null, "real section builds");
-                documents++;
+                renderedSections++;
                 blocks += ArticleRenderer.Items(renderedSection["blocks"]).Count();
             }
         }
@@ -129,7 +129,7 @@ public static class PresentationChecks
         {
             ["status"] = "passed",
             ["assertions"] = assertions,
-            ["rendered_sections"] = documents,
+            ["rendered_sections"] = renderedSections,
             ["rendered_blocks"] = blocks,
             ["real_hotspot_regions"] = hotspotRegions,
             ["scope"] = "UI-thread construction, narrow measurement, Markdown/content contracts and geometry; not Windows execution, pointer interaction or visual acceptance"
