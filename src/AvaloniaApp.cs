@@ -250,7 +250,7 @@ public static class UI
     /// </summary>
     public static ScrollViewer Scroll(Control c) => new() { Content = c, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
     public static Border Pad(Control c, double pad = 24)
-    { var border = new Border { Child = c, Padding = new Thickness(pad) }; return border; }
+    { return new Border { Child = c, Padding = new Thickness(pad) }; }
     /// <summary>
     /// A missing node or key yields an empty string, never null.
     /// </summary>
