@@ -114,10 +114,10 @@ public static class ArticleRenderer{
   var panel = Stack(0);
   foreach (var row in rows)
   {
-   var head = Stack(8);
+   var cells = Stack(8);
    for (int column = 0; column < row.Length; column++)
-    head.Children.Add(Label((column > 0 && column < columns.Length ? columns[column] + ": " : "") + row[column], column == 0 ? 14 : 13, column == 0));
-   panel.Children.Add(new Border { Padding = new Thickness(0, 12), BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = new SolidColorBrush(Color.Parse("#40888888")), Child = head });
+    cells.Children.Add(Label((column > 0 && column < columns.Length ? columns[column] + ": " : "") + row[column], column == 0 ? 14 : 13, column == 0));
+   panel.Children.Add(new Border { Padding = new Thickness(0, 12), BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = new SolidColorBrush(Color.Parse("#40888888")), Child = cells });
   }
   return panel;
  }
