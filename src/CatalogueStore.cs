@@ -54,9 +54,9 @@ public sealed class CatalogueStore:IDisposable
  static string Visible(string column)=>column+" NOT IN ("+string.Join(",",ExcludedIDs.Select(x=>"'"+x+"'"))+")";
  public List<ToolSummary> Browse(CatalogueFilter filter=null,string query="",string sort="relevance")
  { filter??=new CatalogueFilter(null,null,null,null,null,null,null,null); if(filter.Level is<0or>3)throw new ArgumentException("Documentation level must be 0–3."); var args=new List<string>();
-  var basic=query.Trim();var normalized=string.Join(" ",SearchTerms(basic)); string sql;
-  if(basic.Length==0)sql="SELECT "+Columns+" FROM entities e JOIN documentation d ON d.entity_id=e.id WHERE e.entity_type IN ('process','script')";
-  else{ if(normalized.Length==0)return []; var match=string.Join(" AND ",SearchTerms(basic).Select(x=>"\""+x+"\"*"));
+  var trimmed=query.Trim();var normalized=string.Join(" ",SearchTerms(trimmed)); string sql;
+  if(trimmed.Length==0)sql="SELECT "+Columns+" FROM entities e JOIN documentation d ON d.entity_id=e.id WHERE e.entity_type IN ('process','script')";
+  else{ if(normalized.Length==0)return []; var match=string.Join(" AND ",SearchTerms(trimmed).Select(x=>"\""+x+"\"*"));
    // Exact name and alias hits get fixed scores below any bm25 value, since lower sorts first. The
    // bm25 weights follow the index column order, and the first column's zero weight keeps it out
    // of ranking.
@@ -64,14 +64,14 @@ public sealed class CatalogueStore:IDisposable
    // The order must follow the ? marks: six for the four match_reason tests, then the name-only
    // MATCH, two for the score tests, then the WHERE MATCH. The exact tests take the trimmed query
    // as typed. For "Star-Net 2", normalized is "Star Net 2" and match is "Star"* AND "Net"* AND "2"*.
-   args.AddRange([basic,basic,..Enumerable.Repeat(normalized,4)]); args.AddRange(["name : ("+match+")",basic,basic,match]); }
+   args.AddRange([trimmed,trimmed,..Enumerable.Repeat(normalized,4)]); args.AddRange(["name : ("+match+")",trimmed,trimmed,match]); }
   // The missing-path case becomes zero through coalesce, because json_array_length gives NULL
   // there. True keeps entries with any version bound or non-empty list, and false keeps the rest.
   sql+=" AND "+Visible("e.id"); foreach(var f in new[]{("entity_type",filter.Kind),("origin",filter.Origin),("review_status",filter.Review)})if(f.Item2!=null){sql+=" AND e."+f.Item1+"=?";args.Add(f.Item2);} foreach(var f in new[]{("category",filter.Category),("stage",filter.Stage)})if(f.Item2!=null){sql+=" AND EXISTS(SELECT 1 FROM facets WHERE entity_id=e.id AND facet=? AND value=?)";args.AddRange([f.Item1,f.Item2]);} if(filter.Problem!=null){sql+=" AND EXISTS(SELECT 1 FROM tool_problems WHERE tool_id=e.id AND problem_id=?)";args.Add(filter.Problem);} if(filter.Level!=null){sql+=" AND d.level=?";args.Add(filter.Level.Value.ToString(CultureInfo.InvariantCulture));} if(filter.CompatibilityKnown is{} known)sql+=" AND "+(known?"":"NOT ")+"(json_extract(e.record_json,'$.compatibility.minimum_version') IS NOT NULL OR json_extract(e.record_json,'$.compatibility.maximum_version') IS NOT NULL "+string.Join("",new[]{"operating_systems","architectures","runtime_requirements","dependencies"}.Select(k=>" OR coalesce(json_array_length(e.record_json,'$.compatibility."+k+"'),0)>0"))+")";
   // Within name_prefix hits, a name that extends another matching tool's name ranks after it, so
   // for "Star" the tool "StarNet" comes before "StarNet2". The two arguments are appended last
   // because this ? comes after all filter placeholders.
-  if(sort=="relevance"&&basic.Length!=0){sql+=" ORDER BY CASE match_reason WHEN 'exact_name' THEN 0 WHEN 'exact_alias' THEN 1 WHEN 'name_prefix' THEN 2 WHEN 'alias_prefix' THEN 3 WHEN 'name_token_prefix' THEN 4 ELSE 5 END,\nCASE WHEN match_reason='name_prefix' AND EXISTS(SELECT 1 FROM entities base WHERE base.entity_type IN ('process','script') AND length(base.name)<length(e.name) AND substr(lower(e.name),1,length(base.name))=lower(base.name) AND substr(lower(base.name),1,length(?))=lower(?)) THEN 1 ELSE 0 END,score,e.id";args.AddRange([normalized,normalized]);}
+  if(sort=="relevance"&&trimmed.Length!=0){sql+=" ORDER BY CASE match_reason WHEN 'exact_name' THEN 0 WHEN 'exact_alias' THEN 1 WHEN 'name_prefix' THEN 2 WHEN 'alias_prefix' THEN 3 WHEN 'name_token_prefix' THEN 4 ELSE 5 END,\nCASE WHEN match_reason='name_prefix' AND EXISTS(SELECT 1 FROM entities base WHERE base.entity_type IN ('process','script') AND length(base.name)<length(e.name) AND substr(lower(e.name),1,length(base.name))=lower(base.name) AND substr(lower(base.name),1,length(?))=lower(?)) THEN 1 ELSE 0 END,score,e.id";args.AddRange([normalized,normalized]);}
   else sql+=sort=="documentationDepth"||sort=="depth"?" ORDER BY d.level DESC,e.name COLLATE NOCASE,e.id":" ORDER BY e.name COLLATE NOCASE,e.id";
   return Rows(sql,args.ToArray()).Select(Summary).ToList(); }
  ToolSummary Summary(Dictionary<string,string> row)
