@@ -86,11 +86,11 @@ public static class ResourceViews
         p.Children.Add(OfficialLinks(d, policy, openLink));
         bool isArticle = d.Article != null;
         var sourceList = isArticle ? J.Array(d.Article, "sources") : d.Sources;
-        var array = isArticle ? J.Array(d.Article, "resources") : J.Array(d.Record, "resources");
+        var resources = isArticle ? J.Array(d.Article, "resources") : J.Array(d.Record, "resources");
         // Eligibility uses the status of the source whose id matches the item's source_id.
         // Articles read "status" and records read "collection_status", with "unsupported_identity"
         // as the fallback.
-        var eligible = array.Where(x => x != null).Select(x => x!).Where(item => policy.Eligible(J.Text(item, "url"), d.Id, J.Text(item, "title"), J.Text(sourceList.FirstOrDefault(s => J.Text(s, "id") == J.Text(item, "source_id")), isArticle ? "status" : "collection_status", "unsupported_identity"))).ToList();
+        var eligible = resources.Where(x => x != null).Select(x => x!).Where(item => policy.Eligible(J.Text(item, "url"), d.Id, J.Text(item, "title"), J.Text(sourceList.FirstOrDefault(s => J.Text(s, "id") == J.Text(item, "source_id")), isArticle ? "status" : "collection_status", "unsupported_identity"))).ToList();
         var search = new TextBox { PlaceholderText = "Search titles, creators and topics", FontSize = 13 };
         // Topics come only from eligible items, deduplicated and sorted, with "All topics" at
         // index 0. Clear filters relies on that index.
