@@ -18,11 +18,11 @@ public static class TraceChecks
         Dispatcher.UIThread.VerifyAccess();
         var articles = new List<JsonObject>();
         // The database is opened read-only, so the self-test never writes to it.
-        var connection = new SqliteConnectionStringBuilder { DataSource = Path.Combine(payloadDirectory, "knowledge.sqlite"), Mode = SqliteOpenMode.ReadOnly };
-        using (var source = new SqliteConnection(connection.ToString()))
+        var connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(payloadDirectory, "knowledge.sqlite"), Mode = SqliteOpenMode.ReadOnly };
+        using (var connection = new SqliteConnection(connectionString.ToString()))
         {
-            source.Open();
-            using var read = source.CreateCommand();
+            connection.Open();
+            using var read = connection.CreateCommand();
             read.CommandText = "SELECT article_json FROM rich_articles WHERE json_extract(article_json,'$.lab')='script-trace'";
             using var rows = read.ExecuteReader();
             while (rows.Read()) articles.Add(JsonNode.Parse(rows.GetString(0))!.AsObject());
