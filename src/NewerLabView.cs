@@ -335,8 +335,8 @@ public sealed class NewerLabView : StackPanel
     {
         comparison.Children.Clear();
         if (result is null || result.Images.Count < 2) return;
-        NewerRaster left = result.Images[spec.ID == "restoration-psf" ? 1 : 0];
-        NewerRaster right = spec.ID switch
+        NewerRaster underlying = result.Images[spec.ID == "restoration-psf" ? 1 : 0];
+        NewerRaster overlaid = spec.ID switch
         {
             "lrgb-luminance" => result.Images[2],
             "protected-denoise-blend" => result.Images[2],
@@ -349,19 +349,19 @@ public sealed class NewerLabView : StackPanel
         };
         // The clip splits both layers at the same pixel column, so images with different sizes are
         // not compared.
-        if (left.Width != right.Width || left.Height != right.Height) return;
-        var rightImage = new NewerRasterView(left, 360);
-        var overlay = new NewerRasterView(right, 360);
+        if (underlying.Width != overlaid.Width || underlying.Height != overlaid.Height) return;
+        var rightImage = new NewerRasterView(underlying, 360);
+        var overlay = new NewerRasterView(overlaid, 360);
         // The canvas height keeps the aspect ratio. A 200 by 100 image gives 360 * 100 / 200 =
         // 180.
-        var canvas = new Grid { Width = 360, Height = 360d * left.Height / left.Width, HorizontalAlignment = HorizontalAlignment.Left };
+        var canvas = new Grid { Width = 360, Height = 360d * underlying.Height / underlying.Width, HorizontalAlignment = HorizontalAlignment.Left };
         canvas.Children.Add(rightImage); canvas.Children.Add(overlay);
         // The overlay shows through only over its left fraction. With reveal 0.5, the left 180 of
         // the 360 pixels show the overlay image and the rest show the underlying image. This is
         // why the caption names the overlay's title on the left.
         void Clip(double value) => overlay.Clip = new RectangleGeometry(new Rect(0, 0, 360 * value, canvas.Height));
         Clip(p.V("reveal", .5));
-        comparison.Children.Add(AtlasLabs.Text(right.Title + " left · " + left.Title + " right", 12));
+        comparison.Children.Add(AtlasLabs.Text(overlaid.Title + " left · " + underlying.Title + " right", 12));
         comparison.Children.Add(canvas);
         var slider = new Slider { Minimum = 0, Maximum = 1, Value = p.V("reveal", .5), Width = 360, HorizontalAlignment = HorizontalAlignment.Left };
         AutomationProperties.SetName(slider, "Comparison reveal");
