@@ -49,10 +49,10 @@ public static class MASEngine
 {public static double[] Synthetic(int scene,int w,int h)=>NM.Grid(w,h,(xx,yy)=>{double x=(double)xx/(w-1),y=(double)yy/(h-1),diag=Math.Sin(2*Math.PI*x*19)*Math.Sin(2*Math.PI*y*13);
 if(scene==1)return NM.Unit((x<.5?.025:.62)+.004*diag);
 if(scene==2)return NM.Unit(.07+.018*diag+.025*Gauss(.5,.5,.23,.25));
-double clipped=.14*Gauss(.43,.53,.23,.24),faint=.18*Gauss(.57,.48,.055,.065)+.06*Gauss(.32,.67,.075,.05),texture=.014*diag*Gauss(.43,.53,.22,.22);
+double cloud=.14*Gauss(.43,.53,.23,.24),faint=.18*Gauss(.57,.48,.055,.065)+.06*Gauss(.32,.67,.075,.05),texture=.014*diag*Gauss(.43,.53,.22,.22);
 double Gauss(double cx,double cy,double sx,double sy)=>Math.Exp(-.5*(Math.Pow((x-cx)/sx,2)+Math.Pow((y-cy)/sy,2)));
 double stars=new[]{(.18,.22,.88),(.73,.29,.72),(.71,.75,.64),(.3,.44,.55)}.Sum(s=>s.Item3*Gauss(s.Item1,s.Item2,1.1/w,1.1/h));
-return NM.Unit(.016+.006*x+clipped+faint+texture+stars);});
+return NM.Unit(.016+.006*x+cloud+faint+texture+stars);});
 /// <summary>
 /// Maps 0 to 0 and 1 to 1, lifting shadows; for example 0.1 maps to about 0.2415.
 /// </summary>
