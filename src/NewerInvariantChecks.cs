@@ -99,7 +99,7 @@ namespace Atlas.Windows
    // Each target is exactly .7*c + .02 + .03*first coordinate - .01*second coordinate, so an exact
    // fit must recover these four coefficients. The first coordinate cycles over -1, -.5, 0, .5, 1
    // and the second steps over -1, -1/3, 1/3, 1 via integer division.
-   var samples=Enumerable.Range(0,20).Select(i=>{double dy=i%5/2.0-1,fx=i/5/1.5-1;double c=.2+.01*i*i;return new LocalFitEngine.Sample(dy,fx,c,.7*c+.02+.03*dy-.01*fx,i);}).ToArray();
+   var samples=Enumerable.Range(0,20).Select(i=>{double sx=i%5/2.0-1,sy=i/5/1.5-1;double c=.2+.01*i*i;return new LocalFitEngine.Sample(sx,sy,c,.7*c+.02+.03*sx-.01*sy,i);}).ToArray();
    var fit=LocalFitEngine.FitSamples(samples,4,false);
    Near(fit.Coefficients[0],.7,"Local gain");Near(fit.Coefficients[1],.02,"Local intercept");Near(fit.Coefficients[2],.03,"Local x coefficient");Near(fit.Coefficients[3],-.01,"Local y coefficient");
    // Ten identical samples make the system rank-deficient and must throw instead of returning
