@@ -87,7 +87,7 @@ public sealed class BackgroundReferenceView : Avalonia.Controls.StackPanel
    output.Children.Add(images);
    // ItemsSource is read through ItemsControl and indexed by the enum value, so the label stays in
    // step with the combo items.
-   var names=((Avalonia.Controls.ItemsControl)reference).ItemsSource!.Cast<string>();output.Children.Add(AtlasLabs.Text($"Completed: {names.ElementAt((int)r.Parameters.Reference)}, cast {N(r.Parameters.Cast)}, target {N(r.Parameters.Target)}, bounds ({N(r.Parameters.Lower)}, {N(r.Parameters.Upper)}].",11));
+   var names=reference.ItemsSource!.Cast<string>();output.Children.Add(AtlasLabs.Text($"Completed: {names.ElementAt((int)r.Parameters.Reference)}, cast {N(r.Parameters.Cast)}, target {N(r.Parameters.Target)}, bounds ({N(r.Parameters.Lower)}, {N(r.Parameters.Upper)}].",11));
    var value=AtlasLabs.Text($"Accepted R/G/B: {string.Join(" / ",r.Counts)} · Means {string.Join(" / ",r.Means.Select(N))} · Offsets {string.Join(" / ",r.Offsets.Select(N))} · Raw samples outside display: {r.ClippedSamples} · Known empty-sky error RMS: {N(r.SkyError)}",12);Avalonia.Automation.AutomationProperties.SetAutomationId(value,"lab.bn.metrics");metrics.Children.Add(value);
     // The change is amplified 3× around 0.5, so a difference of 0.1 shows as 0.8. Any change
     // beyond ±1/6 saturates to black or white.
