@@ -53,7 +53,7 @@ public static class BackgroundNeutralizationEngine
             p.Target < 0 || p.Target > .2 || p.Lower < 0 || p.Lower > 1 || p.Upper < 0 || p.Upper > 1 ||
             p.Lower > p.Upper || p.GuidedStep is < 0 or > 3)
             throw new ArgumentException("Use finite bounded settings, or Reset lab.");
-        var original = new List<RGB>(); var target = new List<RGB>(); var sky = new List<int>(); var skyError = new List<int>();
+        var original = new List<RGB>(); var target = new List<RGB>(); var referenceIndices = new List<int>(); var skyIndices = new List<int>();
         for (var y = 0; y < Height; y++) for (var x = 0; x < Width; x++)
         {
             var rawGradient = .35 * Math.Exp(-(Math.Pow(x - 28, 2) / 70 + Math.Pow(y - 17, 2) / 35));
@@ -64,19 +64,19 @@ public static class BackgroundNeutralizationEngine
             original.Add(new RGB(.05 + linear.R + .03 * p.Cast, .05 + linear.G + .07 * p.Cast, .05 + linear.B + .01 * p.Cast));
             target.Add(new RGB(p.Target + linear.R, p.Target + linear.G, p.Target + linear.B));
             var dark = x < 10 && y < 10;
-            if (dark) skyError.Add(y * Width + x);
+            if (dark) skyIndices.Add(y * Width + x);
             // && binds tighter than ||, so each reference test pairs only with its own region.
             if (p.Reference == Reference.Sky && dark || p.Reference == Reference.Object && x is >= 23 and <= 33 && y is >= 13 and <= 21 ||
-                p.Reference == Reference.Whole) sky.Add(y * Width + x);
+                p.Reference == Reference.Whole) referenceIndices.Add(y * Width + x);
         }
-        var fit = Offsets(sky.Select(i => original[i]).ToArray(), p.Lower, p.Upper, p.Target) ??
+        var fit = Offsets(referenceIndices.Select(i => original[i]).ToArray(), p.Lower, p.Upper, p.Target) ??
             throw new ArgumentException("No accepted reference samples in at least one RGB channel. Widen the selection bounds or Reset lab.");
         var raw = original.Select(s => new RGB(s.R + fit.Offsets[0], s.G + fit.Offsets[1], s.B + fit.Offsets[2])).ToArray();
         // This counts channel values, not pixels, so one pixel can add up to 3.
         var clipped = raw.Sum(s => new[] { s.R, s.G, s.B }.Count(v => v < 0 || v > 1));
-        double error = 0; foreach (var i in skyError) error += Math.Pow(raw[i].R - target[i].R, 2) + Math.Pow(raw[i].G - target[i].G, 2) + Math.Pow(raw[i].B - target[i].B, 2);
+        double error = 0; foreach (var i in skyIndices) error += Math.Pow(raw[i].R - target[i].R, 2) + Math.Pow(raw[i].G - target[i].G, 2) + Math.Pow(raw[i].B - target[i].B, 2);
         // RMS over every channel of the fixed 10×10 corner (300 values), whatever reference was
         // chosen.
-        return new Output(p, original.ToArray(), raw, target.ToArray(), sky.ToArray(), fit.Counts, fit.Means, fit.Offsets, clipped, Math.Sqrt(error / (3 * skyError.Count)));
+        return new Output(p, original.ToArray(), raw, target.ToArray(), referenceIndices.ToArray(), fit.Counts, fit.Means, fit.Offsets, clipped, Math.Sqrt(error / (3 * skyIndices.Count)));
     }
 }
