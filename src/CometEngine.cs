@@ -53,10 +53,10 @@ public static class CometEngine {
         for(int k=0;k<6;k++) { core[k]=new double[W*H]; original[k]=NM.Grid(W,H,(x,y)=>{ double rx=x-points[k].Item1, ry=y-points[k].Item2, cc=.48*Math.Exp(-(rx*rx+ry*ry)/2.88), anti=.07*Math.Exp(-(rx*rx+ry*ry)/18), tail=rx<0?.07*Math.Exp(rx/13)*Math.Exp(-ry*ry/10.579999999999998):0; core[k][y*W+x]=cc; return Math.Min(1,.025+cc+anti+tail+Stars.Sum(s=>s.R*Math.Exp(-((x-s.X)*(x-s.X)+(y-s.Y)*(y-s.Y))/1.62))); });}
         var planes=original.Select((a,i)=>Resample(a,W,H,shifts[i].Item1,shifts[i].Item2,p.I("interpolation")==1)).ToArray();
         var coreShifted=core.Select((a,i)=>Resample(a,W,H,shifts[i].Item1,shifts[i].Item2,p.I("interpolation")==1)).ToArray();
-        // Coverage is the aligned mean of the nucleus-only term. Its centroid and RMS radius grow
+        // nucleus holds the aligned mean of the nucleus-only term. Its centroid and RMS radius grow
         // as alignment worsens.
-        var stack=Average(planes); var coverage=Average(coreShifted); double sum=coverage.Values.Sum(); double cx=coverage.Values.Select((v,i)=>(i%W)*v).Sum()/sum, cy=coverage.Values.Select((v,i)=>(i/W)*v).Sum()/sum;
-        double radius=Math.Sqrt(coverage.Values.Select((v,i)=>v*((i%W-cx)*(i%W-cx)+(i/W-cy)*(i/W-cy))).Sum()/sum);
+        var stack=Average(planes); var nucleus=Average(coreShifted); double sum=nucleus.Values.Sum(); double cx=nucleus.Values.Select((v,i)=>(i%W)*v).Sum()/sum, cy=nucleus.Values.Select((v,i)=>(i/W)*v).Sum()/sum;
+        double radius=Math.Sqrt(nucleus.Values.Select((v,i)=>v*((i%W-cx)*(i%W-cx)+(i/W-cy)*(i/W-cy))).Sum()/sum);
         var result=new LabResult().Image("Original selected frame",W,H,original[selected],"").Image("Aligned selected frame",W,H,planes[selected].Values,"").Image("Six-frame valid-sample mean",W,H,stack.Values,"").Image("Valid frame coverage / 6",W,H,stack.Count.Select(v=>v/6.0).ToArray(),"");
         // Stars are fixed, so their displacement equals the shift. The nucleus residual is 0 only
         // when the estimates are exact.
