@@ -70,13 +70,13 @@ public static class MMTEngine
             .Image("Known clean reference", 80, 56, truth);
         // RMS against truth over the masked pixels; the background mask is the top-left 14×14
         // corner.
-        double meanError(double[] values, Func<int, bool> mask) => NM.RMS(Enumerable.Range(0, 4480).Where(mask).Select(i => values[i] - truth[i]));
+        double rmsError(double[] values, Func<int, bool> mask) => NM.RMS(Enumerable.Range(0, 4480).Where(mask).Select(i => values[i] - truth[i]));
         result.Metric("Identity reconstruction maximum error", Enumerable.Range(0, 4480).Select(i => Math.Abs(identity[i] - input[i])).Max())
             .Metric("Clipped samples", reconstructed.Count(x => x < 0 || x > 1))
-            .Metric("Background RMS before", meanError(input, i => i % 80 < 14 && i / 80 < 14))
-            .Metric("Background RMS after", meanError(normalized, i => i % 80 < 14 && i / 80 < 14))
-            .Metric("Star RMS before", meanError(input, i => star[i]))
-            .Metric("Star RMS after", meanError(normalized, i => star[i]))
+            .Metric("Background RMS before", rmsError(input, i => i % 80 < 14 && i / 80 < 14))
+            .Metric("Background RMS after", rmsError(normalized, i => i % 80 < 14 && i / 80 < 14))
+            .Metric("Star RMS before", rmsError(input, i => star[i]))
+            .Metric("Star RMS after", rmsError(normalized, i => star[i]))
             .Metric("Selected mean", layers[selected].Average())
             .Metric("Selected RMS", NM.RMS(layers[selected]))
             .Metric("Selected display clips", selectedDisplay.Count(x => x < 0 || x > 1));
