@@ -51,7 +51,7 @@ public static class BlurEngine
         var restoredResult=Restore(observed,96,64,assumed,iterations);var restored=restoredResult.image;var restoredUnit=restored.Select(Unit).ToArray();
         // The unsharp strength follows the iteration count: 8 gives weight 1, and 0 leaves the
         // observation unchanged.
-        var inverseBlur=Convolve(observed,96,64,assumed);var sharpened=observed.Select((x,i)=>x+(iterations/8.0)*(x-inverseBlur[i])).ToArray();var sharpenedUnit=sharpened.Select(Unit).ToArray();
+        var reblurred=Convolve(observed,96,64,assumed);var sharpened=observed.Select((x,i)=>x+(iterations/8.0)*(x-reblurred[i])).ToArray();var sharpenedUnit=sharpened.Select(Unit).ToArray();
         var result=new LabResult().Image("Known truth",96,64,truth).Image("Blurred observation",96,64,observed).Image("Classical RL restoration",96,64,restoredUnit).Image("Simple unsharp contrast",96,64,sharpenedUnit).Image("Restoration change ×4",96,64,restoredUnit.Select((x,i)=>4*Math.Abs(x-observed[i])).ToArray());
         foreach(var (label,values) in new[]{("Observed",observed),("Restored",restoredUnit),("Sharpened",sharpenedUnit)}){
             // The star mask covers pixels within radius 5 of each star on the 96×64 grid.
