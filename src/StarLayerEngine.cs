@@ -25,8 +25,8 @@ public static class StarLayerEngine
         foreach(var(x,y,_)in peaks)for(int yy=Math.Max(0,y-r);yy<=Math.Min(h-1,y+r);yy++)for(int xx=Math.Max(0,x-r);xx<=Math.Min(w-1,x+r);xx++){double d=Math.Sqrt((xx-x)*(xx-x)+(yy-y)*(yy-y));if(d>=reach)continue;double a=feather?Math.Pow(1-Math.Pow(d/reach,2),2):1;mask[yy*w+xx]=Math.Max(mask[yy*w+xx],a);}
         // Stars use the unclipped residual, so they can go negative. Starless is input minus
         // stars, so the two always sum back to input up to rounding.
-        var stars=input.Select((x,i)=>mask[i]*(x-background[i])).ToArray();var s=new Layers(background,peaks.ToArray(),mask,stars,input.Select((x,i)=>x-stars[i]).ToArray());
-        return s;
+        var stars=input.Select((x,i)=>mask[i]*(x-background[i])).ToArray();
+        return new Layers(background,peaks.ToArray(),mask,stars,input.Select((x,i)=>x-stars[i]).ToArray());
     }
     public static LabResult Compute(LabParameters p)
     {
