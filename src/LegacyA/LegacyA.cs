@@ -217,7 +217,7 @@ public sealed class Multiscale
         // Only the selected layer changes, scaled by retain clamped to [0,1]. Layer 3 is the
         // smooth residual, so it is scaled but never thresholded. A selected index outside 0..3
         // returns Source unchanged.
-        for (int list = 0; list < Layers.Length; list++) for (int i = 0; i < result.Length; i++) { double v = Layers[list].Values[i]; result[i] += list == selected ? MathA.Unit(retain) * (list == 3 ? v : Soft(v, threshold)) : v; }
+        for (int layer = 0; layer < Layers.Length; layer++) for (int i = 0; i < result.Length; i++) { double v = Layers[layer].Values[i]; result[i] += layer == selected ? MathA.Unit(retain) * (layer == 3 ? v : Soft(v, threshold)) : v; }
         return new(Source.Width, Source.Height, result);
     }
 }
