@@ -70,8 +70,8 @@ public static class MathA
         if (reference.Length != measured.Length || reference.Length < 2 || reference.Zip(measured).Any(p => !double.IsFinite(p.First) || !double.IsFinite(p.Second) || p.First <= 0 || p.Second <= 0)) return null;
         // Least-squares slope through the origin. Reference [1,2] with measured [2,4] gives 2,
         // returned as 0.5.
-        double variance = reference.Zip(measured).Sum(p => p.First * p.Second) / reference.Sum(v => v * v);
-        return double.IsFinite(variance) && variance > 0 ? 1 / variance : null;
+        double slope = reference.Zip(measured).Sum(p => p.First * p.Second) / reference.Sum(v => v * v);
+        return double.IsFinite(slope) && slope > 0 ? 1 / slope : null;
     }
     public static double ImageMath(int operation, double a, double b, double mask, double weight, double threshold)
     {
