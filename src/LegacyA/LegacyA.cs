@@ -135,15 +135,15 @@ public sealed class Integration
     }
     public (Raster Normal, Raster Integrated, double NormalRmse, double IntegratedRmse, int Rejected) Measure()
     {
-        var aSamples = new RGB[128 * 84]; var integrated = new RGB[aSamples.Length]; double raw = 0, modelled = 0; int rejected = 0;
-        for (int i = 0; i < aSamples.Length; i++)
+        var first = new RGB[128 * 84]; var integrated = new RGB[first.Length]; double raw = 0, combined = 0; int rejected = 0;
+        for (int i = 0; i < first.Length; i++)
         {
             double x = i % 128 / 127.0, y = i / 128 / 83.0; var samples = Samples(x, y); var (value, count) = Combined(samples);
             // Both errors are taken against the noiseless signal: a single frame versus the
             // combined stack.
-            aSamples[i] = RGB.Gray(samples[0]); integrated[i] = RGB.Gray(value); double s = Signal(x, y); raw += Math.Pow(samples[0] - s, 2); modelled += Math.Pow(value - s, 2); rejected += samples.Length - count;
+            first[i] = RGB.Gray(samples[0]); integrated[i] = RGB.Gray(value); double s = Signal(x, y); raw += Math.Pow(samples[0] - s, 2); combined += Math.Pow(value - s, 2); rejected += samples.Length - count;
         }
-        return (new Raster(128, 84, aSamples), new Raster(128, 84, integrated), Math.Sqrt(raw / aSamples.Length), Math.Sqrt(modelled / aSamples.Length), rejected);
+        return (new Raster(128, 84, first), new Raster(128, 84, integrated), Math.Sqrt(raw / first.Length), Math.Sqrt(combined / first.Length), rejected);
     }
 }
 public sealed class Translation
