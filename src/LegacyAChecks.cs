@@ -125,7 +125,7 @@ public static class LegacyAChecks
         Near(rejected.Value, .1, "Known median rejection"); OK(rejected.Samples == 3, "Rejection sample count");
         Near(Integration.Normal(0xDF3UL), Integration.Normal(0xDF3UL), "Deterministic normal draw");
         var stack = integration.Measure();
-        OK(stack.IntegratedRmse < stack.NormalRmse, "Stack reduces known scene error");
+        OK(stack.IntegratedRmse < stack.FirstRmse, "Stack reduces known scene error");
 
         var translation = new Translation();
         Near(translation.Fit.X, -.1, "Translation x fit");

@@ -55,7 +55,7 @@ public static class LegacyAGoldenChecks
         foreach (bool reject in new[] { false, true })
         {
             var result = new Integration { Count = 6, Noise = .04, Reject = reject }.Measure();
-            actual["integration-" + Flag(reject)] = new[] { result.NormalRmse, result.IntegratedRmse, (double)result.Rejected }.Concat(Probe(result.Normal)).Concat(Probe(result.Integrated)).ToArray();
+            actual["integration-" + Flag(reject)] = new[] { result.FirstRmse, result.IntegratedRmse, (double)result.Rejected }.Concat(Probe(result.First)).Concat(Probe(result.Integrated)).ToArray();
         }
         foreach (bool apply in new[] { false, true })
         {

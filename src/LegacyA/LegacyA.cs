@@ -133,7 +133,7 @@ public sealed class Integration
         // counts every frame as rejected.
         return kept.Length == 0 ? (median, 0) : (kept.Average(), kept.Length);
     }
-    public (Raster Normal, Raster Integrated, double NormalRmse, double IntegratedRmse, int Rejected) Measure()
+    public (Raster First, Raster Integrated, double FirstRmse, double IntegratedRmse, int Rejected) Measure()
     {
         var first = new RGB[128 * 84]; var integrated = new RGB[first.Length]; double raw = 0, combined = 0; int rejected = 0;
         for (int i = 0; i < first.Length; i++)
