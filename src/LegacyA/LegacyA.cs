@@ -168,7 +168,7 @@ public sealed class GreenSuppression
 {
     public double Excess = .12, Mix = .5;
     public bool RealFeature = true;
-    public RGB Source(double x, double y) { var p = MathA.Scene(x, y).Map(v => MathA.Unit(.06 + v * .8)); double arbitrary = Excess * (.5 + .5 * Math.Sin(x * 14) * Math.Cos(y * 13)); double signal = RealFeature ? .30 * Math.Exp(-(Math.Pow((x - .68) / .07, 2) + Math.Pow((y - .55) / .09, 2)) / 2) : 0; return new RGB(p.R, MathA.Unit(p.G + arbitrary + signal), p.B); }
+    public RGB Source(double x, double y) { var p = MathA.Scene(x, y).Map(v => MathA.Unit(.06 + v * .8)); double nuisance = Excess * (.5 + .5 * Math.Sin(x * 14) * Math.Cos(y * 13)); double signal = RealFeature ? .30 * Math.Exp(-(Math.Pow((x - .68) / .07, 2) + Math.Pow((y - .55) / .09, 2)) / 2) : 0; return new RGB(p.R, MathA.Unit(p.G + nuisance + signal), p.B); }
     /// <summary>
     /// Green can only go down, to at most the red-blue mean. A genuine green feature from Source is
     /// reduced the same way.
