@@ -172,10 +172,10 @@ public static class LegacyAChecks
         // A radius-3 cross has the centre plus 3 offsets along each of 4 arms, so 1 + 4 × 3 = 13,
         // with no diagonal cells.
         OK(morphology.Offsets.Length == 13 && !morphology.Offsets.Contains((1, 1)), "Cross footprint geometry");
-        foreach (var erode in new[] { false, true }) foreach (var dilate in new[] { false, true })
+        foreach (var square in new[] { false, true }) foreach (var dilate in new[] { false, true })
         {
             var constant = new MonoPlane(5, 4, Enumerable.Repeat(.3, 20).ToArray());
-            var result = new Morphology { Square = erode, Dilation = dilate, Radius = 3, Iterations = 3, Mix = .8 }.Apply(constant).Values;
+            var result = new Morphology { Square = square, Dilation = dilate, Radius = 3, Iterations = 3, Mix = .8 }.Apply(constant).Values;
             OK(result.All(v => Math.Abs(v - .3) < 1e-12), "Constant morphology invariant");
         }
 
