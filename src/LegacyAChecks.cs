@@ -179,13 +179,13 @@ public static class LegacyAChecks
             OK(result.All(v => Math.Abs(v - .3) < 1e-12), "Constant morphology invariant");
         }
 
-        foreach (var opacity in new[] { .0, .3, .6 })
+        foreach (var flatStrength in new[] { .0, .3, .6 })
         {
-            var calibration = new Calibration { FlatStrength = opacity };
+            var calibration = new Calibration { FlatStrength = flatStrength };
             OK(calibration.Measure().Error < 1e-14, "Consistent raw-dark history");
             calibration.StoredDarkIncludesBias = false; calibration.RemoveBiasFromDark = false;
             OK(calibration.Measure().Error < 1e-14, "Consistent calibrated-dark history");
-            Near(calibration.Flat(0, 0), 1 - opacity, "Flat corner response");
+            Near(calibration.Flat(0, 0), 1 - flatStrength, "Flat corner response");
         }
         var wrong = new Calibration { RemoveBiasFromDark = false }.Measure();
         OK(wrong.Error > .05 && wrong.Minimum < 0 && wrong.Negative > 0, "Wrong calibration retains negative raw values");
