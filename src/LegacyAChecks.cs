@@ -111,9 +111,9 @@ public static class LegacyAChecks
         }
         // Hue .99 sits next to hue 0, so the band weight has to wrap around.
         Near(new Saturation { Bias = 2, Band = 1 }.Weight(.99), .95, "Hue wrap weight");
-        var red = Saturation.RGB(2.0 / 3, .5, .8);
+        var blue = Saturation.RGB(2.0 / 3, .5, .8);
         // Bias 2 on saturation .5 would pass 1, so the result must be clamped to exactly 1.
-        Near(Saturation.HSV(new Saturation { Bias = 2 }.Mapped(red)).Saturation, 1, "Saturation ceiling");
+        Near(Saturation.HSV(new Saturation { Bias = 2 }.Mapped(blue)).Saturation, 1, "Saturation ceiling");
 
         var integration = new Integration();
         var mean = integration.Combined(new[] { 1.0, 2, 3 });
