@@ -97,8 +97,8 @@ public static class LegacyAChecks
         {
             var sky = new AutomaticSky { Strength = strength };
             Near(sky.ModelError(sky.Plane), 0, "ABE clean grid");
-            var noisy = new AutomaticSky { Strength = strength, Contaminated = true };
-            OK(noisy.Samples.Length > sky.Samples.Length && noisy.ModelError(noisy.Plane) > .01, "ABE contaminated grid");
+            var withSubject = new AutomaticSky { Strength = strength, Contaminated = true };
+            OK(withSubject.Samples.Length > sky.Samples.Length && withSubject.ModelError(withSubject.Plane) > .01, "ABE contaminated grid");
         }
         // The expected factors are .5 at −1 and 2 at +1.
         Near(Saturation.Factor(-1), .5, "Saturation negative bias");
