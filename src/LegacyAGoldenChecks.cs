@@ -20,12 +20,12 @@ public static class LegacyAGoldenChecks
             ["normal"] = new[] { 0UL, 1UL, 3571UL, 104729UL, ulong.MaxValue }.Select(n => Integration.Normal(n)).ToArray(),
             ["ghs"] = new[] { 0.0, .01, .1, .5, 1.0 }.SelectMany(x => new[] { (0.0, 1.0, 0.0), (2.0, 0.0, 0.0), (2.0, 1.0, 0.0), (1.5, 1.0, .5), (4.0, 8.0, 1.0) }.Select(p => MathA.GHS(x, p.Item1, p.Item2, p.Item3))).ToArray()
         };
-        foreach (bool defectsAdjacent in new[] { false, true })
+        foreach (bool withNebula in new[] { false, true })
         {
             List<Sample> samples = MathA.SamplePositions.ToList();
-            if (defectsAdjacent) samples.Add(new(10, .58, .52));
+            if (withNebula) samples.Add(new(10, .58, .52));
             Plane plane = MathA.FitPlane(samples.Select(s => (s.X, s.Y, MathA.Observed(s.X, s.Y).Intensity)).ToArray()).Value!;
-            actual["dbe-" + Flag(defectsAdjacent)] = [plane.Offset, plane.XSlope, plane.YSlope];
+            actual["dbe-" + Flag(withNebula)] = [plane.Offset, plane.XSlope, plane.YSlope];
         }
         // Twelve reference levels from 0.55 to 1.375 in steps of 0.075.
         double[] refs = Enumerable.Range(0, 12).Select(i => .55 + i * .075).ToArray();
