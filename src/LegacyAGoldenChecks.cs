@@ -33,10 +33,10 @@ public static class LegacyAGoldenChecks
         // levels × 4 gains gives 12 values.
         actual["spcc"] = new[] { 0.0, .03, .2 }.SelectMany(noise => new[] { .4, .65, 1.35, 1.8 }.Select(gain => MathA.FitGain(refs, refs.Select((r, i) => r * gain + noise * Math.Sin(i * 2.3)).ToArray()).Value)).ToArray();
         actual["pixelmath"] = Enumerable.Range(0, 4).SelectMany(op => new[] { 0.0, .5, 1.0 }.Select(w => MathA.ImageMath(op, .2, .6, .75, w, .2))).ToArray();
-        foreach (bool inverted in new[] { false, true })
+        foreach (bool permanent in new[] { false, true })
         {
-            Transfer t = new(inverted) { Shadows = .02, Midtones = .2, Highlights = .8, ScreenEnabled = false };
-            actual["transfer-" + Flag(inverted)] = new[] { 0.0, .02, .08, .5, .8, 1.0 }.SelectMany(x => new[] { t.Mapped(x), t.Stored(x), t.Displayed(x) }).ToArray();
+            Transfer t = new(permanent) { Shadows = .02, Midtones = .2, Highlights = .8, ScreenEnabled = false };
+            actual["transfer-" + Flag(permanent)] = new[] { 0.0, .02, .08, .5, .8, 1.0 }.SelectMany(x => new[] { t.Mapped(x), t.Stored(x), t.Displayed(x) }).ToArray();
         }
         Curve c = new() { Shadow = .7, Middle = .2, Highlight = .8 };
         actual["curves"] = new[] { 0.0, .1, .25, .4, .5, .8, 1.0 }.Select(c.Mapped).Concat(c.Slopes).ToArray();
