@@ -83,8 +83,8 @@ public static class LegacyAGoldenChecks
         foreach (bool storedIncludesBias in new[] { false, true })
         {
             Calibration cal = new() { FlatStrength = .6, StoredDarkIncludesBias = storedIncludesBias, RemoveBiasFromDark = true, SubtractTargetBias = true, DivideFlat = true };
-            var out0 = cal.Measure();
-            actual["calibration-" + Flag(storedIncludesBias)] = new[] { cal.StoredDark, cal.UsedDark, out0.Error, (double)out0.Negative, out0.Minimum }.Concat(Probe(MathA.Raster(cal.Output, 128, 84))).ToArray();
+            var measured = cal.Measure();
+            actual["calibration-" + Flag(storedIncludesBias)] = new[] { cal.StoredDark, cal.UsedDark, measured.Error, (double)measured.Negative, measured.Minimum }.Concat(Probe(MathA.Raster(cal.Output, 128, 84))).ToArray();
         }
         foreach (bool weighted in new[] { false, true })
         {
