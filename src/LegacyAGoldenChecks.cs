@@ -105,18 +105,18 @@ public static class LegacyAGoldenChecks
         {
             JsonArray expectedArray = node!.AsArray();
             // Holds the C# values; the reference value is e below.
-            double[] expected = actual[name];
-            if (expected.Length != expectedArray.Count) throw new Exception(name + " length differs");
-            for (int i = 0; i < expected.Length; i++)
+            double[] computed = actual[name];
+            if (computed.Length != expectedArray.Count) throw new Exception(name + " length differs");
+            for (int i = 0; i < computed.Length; i++)
             {
                 double e = expectedArray[i]!.GetValue<double>();
-                double delta = Math.Abs(expected[i] - e);
+                double delta = Math.Abs(computed[i] - e);
                 // The reported maximum is absolute, while the pass limit below is relative.
                 maximumDifference = Math.Max(maximumDifference, delta);
                 values++;
                 // NaN fails every comparison, so without the finiteness test a NaN delta would
                 // pass. The limit is 1e-10 for |e| ≤ 1, and 2.5e-8 when e is 250.
-                if (!double.IsFinite(expected[i]) || delta > 1e-10 * Math.Max(1, Math.Abs(e))) throw new Exception($"Golden mismatch {name}[{i}]: Swift={e:R}, C#={expected[i]:R}, delta={delta:R}");
+                if (!double.IsFinite(computed[i]) || delta > 1e-10 * Math.Max(1, Math.Abs(e))) throw new Exception($"Golden mismatch {name}[{i}]: Swift={e:R}, C#={computed[i]:R}, delta={delta:R}");
             }
         }
         // A JsonNode can have only one parent, so the reference value is cloned before it is
