@@ -157,7 +157,7 @@ public sealed class Translation
     /// </summary>
     public (double X, double Y) Fit => (Reference.Zip(Target).Average(p => p.First.X - p.Second.X), Reference.Zip(Target).Average(p => p.First.Y - p.Second.Y));
     public double Residual { get { var f = Apply ? Fit : (0, 0); return Math.Sqrt(Reference.Zip(Target).Average(p => Math.Pow(p.Second.X + f.Item1 - p.First.X, 2) + Math.Pow(p.Second.Y + f.Item2 - p.First.Y, 2))); } }
-    public static RGB Scene(double x, double y) { RGB p = MathA.Scene(x, y); return p.Map(v => .04 + v * 1.2); }
+    public static RGB Scene(double x, double y) { return MathA.Scene(x, y).Map(v => .04 + v * 1.2); }
     public RGB TargetPixel(double x, double y) => x < 0 || x > 1 || y < 0 || y > 1 ? new RGB(0, 0, 0) : Scene(x - DX, y - DY);
     /// <summary>
     /// With the fit applied this samples Scene(x), recovering the reference view.
