@@ -305,9 +305,8 @@ public sealed class RasterView : Control
         // The source rectangle is in raster pixels and the destination fills the bounds, so the
         // image stretches with the control.
         if (bitmap != null) c.DrawImage(bitmap, new Rect(0, 0, raster.Width, raster.Height), new Rect(Bounds.Size));
-        double? divider = DividerFraction;
         // DividerFraction is a fraction of the width; 0.5 draws the line through the middle.
-        if (divider is { } fraction)
+        if (DividerFraction is { } fraction)
         {
             c.DrawLine(new Pen(Brushes.White, 2), new Point(fraction * Bounds.Width, 0), new Point(fraction * Bounds.Width, Bounds.Height));
         }
