@@ -19,13 +19,13 @@ public static class NeighbourhoodModel
         var k=Kernel(sigma,radius);
         if(w<=0||h<=0||w>4096||h>4096||a.Length!=w*h||a.Length>16384||a.Any(x=>!double.IsFinite(x))||k.Length==0)return [];
         var c=k.Length/2;
-        var b=new double[a.Length];var out1=new double[a.Length];
+        var b=new double[a.Length];var result=new double[a.Length];
         // The horizontal pass runs first with edge pixels replicated. The vertical pass then runs
         // on its result.
         for(var y=0;y<h;y++)for(var x=0;x<w;x++)for(var i=0;i<k.Length;i++)b[y*w+x]+=k[i]*a[y*w+Math.Clamp(x+i-c,0,w-1)];
         if(b.Any(x=>!double.IsFinite(x)))return [];
-        for(var y=0;y<h;y++)for(var x=0;x<w;x++)for(var i=0;i<k.Length;i++)out1[y*w+x]+=k[i]*b[Math.Clamp(y+i-c,0,h-1)*w+x];
-        return out1.All(double.IsFinite)?out1:[];
+        for(var y=0;y<h;y++)for(var x=0;x<w;x++)for(var i=0;i<k.Length;i++)result[y*w+x]+=k[i]*b[Math.Clamp(y+i-c,0,h-1)*w+x];
+        return result.All(double.IsFinite)?result:[];
     }
     public static double[] Enhance(double[] a,double[] b,double gain)
     {
@@ -74,11 +74,11 @@ public sealed class GridModel
     public static double[]? Resample(double[] a,int n,int method)
     {
         if(a.Length==0||a.Any(x=>!double.IsFinite(x))||n<=0||n>4096)return null;
-        var input=a.Length;
+        var length=a.Length;
         if(method==2)
         {
-            if(n>input||input%n!=0)return null;
-            var stride=input/n;
+            if(n>length||length%n!=0)return null;
+            var stride=length/n;
             return Enumerable.Range(0,n).Select(j=>
             {
                 var part=a.Skip(j*stride).Take(stride).ToArray();
@@ -92,12 +92,12 @@ public sealed class GridModel
         }
         return Enumerable.Range(0,n).Select(j=>
         {
-            var pos=(j+.5)*input/n;
-            if(method==0)return a[Math.Clamp((int)Math.Floor(pos),0,input-1)];
+            var pos=(j+.5)*length/n;
+            if(method==0)return a[Math.Clamp((int)Math.Floor(pos),0,length-1)];
             // Shifting by .5 puts pos in sample-index units. Example: 32→16 with j=0 gives pos 1,
             // t .5, and the average of a[0] and a[1]. Neighbours are clamped at the edges.
             var t=pos-.5;var f=t-Math.Floor(t);var i=(int)Math.Floor(t);
-            return (1-f)*a[Math.Clamp(i,0,input-1)]+f*a[Math.Clamp(i+1,0,input-1)];
+            return (1-f)*a[Math.Clamp(i,0,length-1)]+f*a[Math.Clamp(i+1,0,length-1)];
         }).ToArray();
     }
     public double[]? Output => Resample(Input,Count,Method);
