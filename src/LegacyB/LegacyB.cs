@@ -138,7 +138,7 @@ public sealed class LocalContrastModel {
     public static readonly double[] Input=Clean.Select((v,i)=>v+.007*Math.Sin(i*12.9898+3.1)).ToArray();
 
     /// <summary>Applies the deterministic equaliser.</summary>
-    public double[] Output(){double[] q=(double[])Input.Clone();int r=Math.Clamp(Radius,2,12);double t=MathB.Unit(Amount);if(t<=0||!double.IsFinite(Clip))return q;for(int y=0;y<44;y++)for(int x=0;x<64;x++){int[] c=new int[32];for(int yy=Math.Max(0,y-r);yy<=Math.Min(43,y+r);yy++)for(int xx=Math.Max(0,x-r);xx<=Math.Min(63,x+r);xx++)c[Math.Min(31,(int)(MathB.Unit(Input[yy*64+xx])*32))]++;double[] cdf=Capped(c,Clip);int i=y*64+x;double p=MathB.Unit(Input[i])*32;int b=Math.Min(31,(int)p);double v=cdf.Take(b).Sum()+(p-b)*cdf[b];q[i]=(1-t)*Input[i]+t*v;}return q;}
+    public double[] Output(){double[] q=(double[])Input.Clone();int r=Math.Clamp(Radius,2,12);double t=MathB.Unit(Amount);if(t<=0||!double.IsFinite(Clip))return q;for(int y=0;y<44;y++)for(int x=0;x<64;x++){int[] c=new int[32];for(int yy=Math.Max(0,y-r);yy<=Math.Min(43,y+r);yy++)for(int xx=Math.Max(0,x-r);xx<=Math.Min(63,x+r);xx++)c[Math.Min(31,(int)(MathB.Unit(Input[yy*64+xx])*32))]++;double[] capped=Capped(c,Clip);int i=y*64+x;double p=MathB.Unit(Input[i])*32;int b=Math.Min(31,(int)p);double v=capped.Take(b).Sum()+(p-b)*capped[b];q[i]=(1-t)*Input[i]+t*v;}return q;}
     /// <summary>Standard deviation of a representative quiet neighbourhood.</summary>
     public static double Quiet(double[] a){double[] quiet=Enumerable.Range(0,12).SelectMany(y=>Enumerable.Range(0,15).Select(x=>a[y*64+x])).ToArray();double m=quiet.Average();return Math.Sqrt(quiet.Average(x=>(x-m)*(x-m)));}
 }
