@@ -21,7 +21,7 @@ public static class LabBUI {
  public static void Choice(StackPanel controls,string title,string[] options,int selected,Action<int> set,Action refresh){ComboBox combo=new(){ItemsSource=options,SelectedIndex=selected,MinWidth=220,HorizontalAlignment=HorizontalAlignment.Left};AutomationProperties.SetName(combo,title);combo.SelectionChanged+=(_, _)=>{if(combo.SelectedIndex>=0){set(combo.SelectedIndex);refresh();}};controls.Children.Add(UI.Stack(UI.Text(title),combo));}
  public static void Readout(StackPanel output,string value)=>output.Children.Add(ArticleRenderer.Label(value));}
 public sealed class SamplingPlotB:Control {
- readonly (double X,double? Deposited,double Truth)[] bins;
+ readonly (double X,double? Deposited,double Weight)[] bins;
  public SamplingPlotB((double,double?,double)[] values){bins=values;Height=220;MinWidth=250;AutomationProperties.SetName(this,$"Known truth and deposited profile, with {bins.Count(x=>x.Deposited is null)} uncovered bins");}
  /// <summary>
  /// Traces truth at 321 points, with x running from 0 to 16 in steps of 0.05, stretched to full
