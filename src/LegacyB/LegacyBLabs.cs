@@ -59,8 +59,8 @@ public static class LegacyBLabs
             // Picks which commentary entry opens the lab: entry 1 for affine-fit, entry 1 for the
             // two comparison labs at the advanced level, and entry 0 otherwise. The length check
             // below skips it when the entry does not exist.
-            var beginner = kind == "affine-fit" ? 1 : kind is "background-comparison" or "stretching-comparison" && level == "advanced" ? 1 : 0;
-            if (commentary.Length > beginner) root.Children.Add(ArticleRenderer.Label(commentary[beginner]));
+            var opening = kind == "affine-fit" ? 1 : kind is "background-comparison" or "stretching-comparison" && level == "advanced" ? 1 : 0;
+            if (commentary.Length > opening) root.Children.Add(ArticleRenderer.Label(commentary[opening]));
             root.Children.Add(controls); root.Children.Add(output);
             // The default draw does nothing until a case replaces it. Draw reads the draw variable
             // when it is called, not when the helpers are built, so sliders created before the
