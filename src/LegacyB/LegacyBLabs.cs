@@ -180,8 +180,8 @@ public static class LegacyBLabs
                         // Samples the 96 × 96 grid at pixel centres across ±12 lesson pixels, 0.25
                         // apart. Column 0 maps to −11.875 and column 95 to +11.875. Row is i / 96
                         // and column is i % 96.
-                        var two = Enumerable.Range(0, 96 * 96).Select(i => MathB.Grey(m.Value(24.0 * (i % 96 + .5) / 96 - 12, 24.0 * (i / 96 + .5) / 96 - 12))).ToArray();
-                        output.Children.Add(LabBUI.Raster("Selected analytic profile · fixed ±12 lesson-pixel field", two, 96, 96));
+                        var image = Enumerable.Range(0, 96 * 96).Select(i => MathB.Grey(m.Value(24.0 * (i % 96 + .5) / 96 - 12, 24.0 * (i / 96 + .5) / 96 - 12))).ToArray();
+                        output.Children.Add(LabBUI.Raster("Selected analytic profile · fixed ±12 lesson-pixel field", image, 96, 96));
                         // Both cuts use 151 points from 0 to 15 in steps of 0.1. Profile must
                         // return the same count to line up. Both curves are drawn whatever the
                         // preview choice is.
@@ -298,17 +298,17 @@ public static class LegacyBLabs
                         var radiance = MathB.Raster((x, y) => MathB.Grey(ExposureModel.Scene(x, y)), 128, 84).Select(x => x.R).ToArray();
                         // .Value throws on an empty nullable. Result has to return an entry for
                         // every radiance sample here, even if that entry's own value is missing.
-                        (double? value, bool recovered)[] longSamples = radiance.Select(v => m.Result(v)!.Value).ToArray();
+                        (double? value, bool recovered)[] selected = radiance.Select(v => m.Result(v)!.Value).ToArray();
                         // The log display maps radiance 0 to 0 and 12 to 1, using ln(1 +
                         // v)/ln(13). Pixels with no selected value are painted pure red.
                         output.Children.Add(LabBUI.Gallery(
                             LabBUI.Raster("Long stored samples", radiance.Select(v => MathB.Grey(ExposureModel.Measurement(v, m.LongTime)!.Value)).ToArray(), 128, 84),
                             LabBUI.Raster("Short stored samples", radiance.Select(v => MathB.Grey(ExposureModel.Measurement(v, m.LongTime * m.Ratio)!.Value)).ToArray(), 128, 84),
-                            LabBUI.Raster("Selected radiance · fixed log display", longSamples.Select(x => x.value is { } v ? MathB.Grey(Math.Log(1 + v) / Math.Log(13)) : new Pixel(1, 0, 0)).ToArray(), 128, 84)));
+                            LabBUI.Raster("Selected radiance · fixed log display", selected.Select(x => x.value is { } v ? MathB.Grey(Math.Log(1 + v) / Math.Log(13)) : new Pixel(1, 0, 0)).ToArray(), 128, 84)));
                         // A long sample counts as clipped once radiance × time reaches 1. For
                         // example, 0.6 × 2 = 1.2 is clipped.
-                        Readout($"{radiance.Count(v => v * m.LongTime >= 1)} clipped long-exposure pixels · {longSamples.Count(x => x.recovered)} recovered from short · {longSamples.Count(x => !x.value.HasValue)} missing after selection");
-                        if (level == "advanced") Readout($"Known-truth RMS over recovered pixels {Math.Sqrt(radiance.Zip(longSamples, (v, r) => r.value - v).Where(x => x.HasValue).Select(x => x!.Value).Average(x => x * x)):F8}; missing pixels excluded.");
+                        Readout($"{radiance.Count(v => v * m.LongTime >= 1)} clipped long-exposure pixels · {selected.Count(x => x.recovered)} recovered from short · {selected.Count(x => !x.value.HasValue)} missing after selection");
+                        if (level == "advanced") Readout($"Known-truth RMS over recovered pixels {Math.Sqrt(radiance.Zip(selected, (v, r) => r.value - v).Where(x => x.HasValue).Select(x => x!.Value).Average(x => x * x)):F8}; missing pixels excluded.");
                     };
                     break;
                 }
@@ -324,9 +324,9 @@ public static class LegacyBLabs
                         if (outputValues is null) { Readout("Integer block averaging only supports equal whole input blocks. Choose 8, 16 or 32 output values, another method, or Reset lab. It cannot create a 64-value grid by averaging 32 samples."); return; }
                         // The truth curve uses 641 points from 0 to 32 in steps of 0.05. Input
                         // samples sit at pixel centres i + 0.5.
-                        var truth = Enumerable.Range(0, 641).Select(i => i / 20.0).ToArray();
+                        var truthX = Enumerable.Range(0, 641).Select(i => i / 20.0).ToArray();
                         output.Children.Add(PlotB.Chart("Synthetic continuous truth, fixed input samples and output values",
-                            [new PlotLine("Invented truth", truth, truth.Select(GridModel.Truth).ToArray(), Colors.Gray, Identity: true),
+                            [new PlotLine("Invented truth", truthX, truthX.Select(GridModel.Truth).ToArray(), Colors.Gray, Identity: true),
                             new PlotLine("Input point samples", Enumerable.Range(0, 32).Select(i => i + .5).ToArray(), GridModel.Input, Colors.DodgerBlue, Markers: true),
                             new PlotLine("Output values", Enumerable.Range(0, m.Count).Select(i => (i + .5) * 32 / m.Count).ToArray(), outputValues, Colors.Orange, Step: true)], 0, 32, 0, 1));
                         // This name array must stay in the same order as the method options at
@@ -414,8 +414,8 @@ public static class LegacyBLabs
                             // Sharpens the unperturbed scene with the same settings. Comparing
                             // that with the sharpened samples isolates how much the injected
                             // variation was amplified.
-                            var reconstructed = NeighbourhoodModel.Enhance(input, NeighbourhoodModel.Blur(input, 96, 64, sigma), gain);
-                            Readout($"Injected-difference RMS {MathB.RMS(samples, input):F6} → {MathB.RMS(sharpened, reconstructed):F6}");
+                            var sharpenedInput = NeighbourhoodModel.Enhance(input, NeighbourhoodModel.Blur(input, 96, 64, sigma), gain);
+                            Readout($"Injected-difference RMS {MathB.RMS(samples, input):F6} → {MathB.RMS(sharpened, sharpenedInput):F6}");
                         }
                         output.Children.Add(new Expander { Header = "See the kernel and star profile", Content = kernelPanel, IsExpanded = level == "advanced" });
                     };
