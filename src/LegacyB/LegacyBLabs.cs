@@ -106,8 +106,8 @@ public static class LegacyBLabs
                         var pairs = m.Pairs; var selected = m.Selected;
                         var lines = new List<PlotLine>
                         {
-                            new("Excluded pairs", pairs.Where(x => !selected.Contains(x)).Select(x => x.Item1).ToArray(), pairs.Where(x => !selected.Contains(x)).Select(x => x.Item2).ToArray(), Colors.Orange, Markers: true),
-                            new("Included pairs", selected.Select(x => x.Item1).ToArray(), selected.Select(x => x.Item2).ToArray(), Colors.DodgerBlue, Markers: true),
+                            new("Excluded pairs", pairs.Where(x => !selected.Contains(x)).Select(x => x.X).ToArray(), pairs.Where(x => !selected.Contains(x)).Select(x => x.Y).ToArray(), Colors.Orange, Markers: true),
+                            new("Included pairs", selected.Select(x => x.X).ToArray(), selected.Select(x => x.Y).ToArray(), Colors.DodgerBlue, Markers: true),
                             new("Identity", [0, 1], [0, 1], Colors.Gray, Identity: true),
                         };
                         var solution = m.Solution;
@@ -115,11 +115,11 @@ public static class LegacyBLabs
                         {
                             // Evaluating the fit at x = 0 and x = 1 gives the offset and offset +
                             // slope.
-                            lines.Add(new PlotLine("Fitted relationship", [0, 1], [fit.Item1, fit.Item1 + fit.Item2], Colors.DodgerBlue));
+                            lines.Add(new PlotLine("Fitted relationship", [0, 1], [fit.Intercept, fit.Intercept + fit.Slope], Colors.DodgerBlue));
                             // The RMS uses every pair, including excluded ones, so a narrow
                             // interval or a contaminated pair still shows in the figure. For pair
                             // (0.5, 0.6) with offset 0.1 and slope 0.9, the residual is −0.05.
-                            Readout($"Accepted {selected.Length} / 10 pairs · offset {fit.Item1:F5} · slope {fit.Item2:F5} · RMS across all pairs {Math.Sqrt(pairs.Average(x => Math.Pow(fit.Item1 + fit.Item2 * x.Item1 - x.Item2, 2))):F5}");
+                            Readout($"Accepted {selected.Length} / 10 pairs · offset {fit.Intercept:F5} · slope {fit.Slope:F5} · RMS across all pairs {Math.Sqrt(pairs.Average(x => Math.Pow(fit.Intercept + fit.Slope * x.X - x.Y, 2))):F5}");
                         }
                         else Readout("No supported fit. At least two distinct accepted target values are required. Widen the interval or reset.");
                         output.Children.Add(PlotB.Chart("Paired values and fitted relation", lines.ToArray(), 0, 1, 0, 1));
@@ -361,7 +361,7 @@ public static class LegacyBLabs
                         // Input coordinates come from the 6-wide grid; sample 14 is (2, 2).
                         // Operations 4 and 5 are the two mirrors in the Choice order, the only
                         // ones that reverse handedness.
-                        Readout($"Sample {m.Selected}: input ({m.Selected % 6}, {m.Selected / 6}) → output ({destination.Item1}, {destination.Item2}). Output {m.Width} × {m.Height}. {(m.Operation is 4 or 5 ? "Handedness reverses." : "Handedness is preserved.")} All 24 sample identities remain present.");
+                        Readout($"Sample {m.Selected}: input ({m.Selected % 6}, {m.Selected / 6}) → output ({destination.X}, {destination.Y}). Output {m.Width} × {m.Height}. {(m.Operation is 4 or 5 ? "Handedness reverses." : "Handedness is preserved.")} All 24 sample identities remain present.");
                     };
                     break;
                 }
@@ -376,7 +376,7 @@ public static class LegacyBLabs
                         output.Children.Add(new SamplingPlotB(bins));
                         // The offset list is literal text chosen by Dither, not read from the
                         // model.
-                        Readout($"{bins.Count(x => !x.Item2.HasValue)} uncovered bins / {bins.Length} · {samples.Length} measurements from four exposures · offsets {string.Join(", ", m.Dither ? new[] { "0", "0.25", "0.5", "0.75" } : new[] { "0", "0", "0", "0" })}");
+                        Readout($"{bins.Count(x => !x.Y.HasValue)} uncovered bins / {bins.Length} · {samples.Length} measurements from four exposures · offsets {string.Join(", ", m.Dither ? new[] { "0", "0.25", "0.5", "0.75" } : new[] { "0", "0", "0", "0" })}");
                     };
                     break;
                 }
