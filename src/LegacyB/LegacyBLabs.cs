@@ -244,14 +244,14 @@ public static class LegacyBLabs
                 {
                     var m = new StretchModel();
                     // Family indices 0, 1 and 2 must stay in this order, because the formula
-                    // switch at 231 uses them.
+                    // switch in StretchModel.Map uses them.
                     Choice("Curve family", ["Midtones", "Gamma", "Normalized asinh"], 2, v => m.Family = v);
                     Slider("Target toy median", .25, .001, .65, v => m.Target = v); Check("Apply one gain to RGB", true, v => m.Shared = v);
                     Slider("Black subtraction", 0, 0, .05, v => m.Black = v);
                     // The Identity button sets Black to zero and Target to the median of the
                     // unprepared mean intensity. It then finds the matching sliders by the start
                     // of their label text and moves them so the controls show the new values.
-                    // Renaming either slider at 212–213 would stop that sync without any error.
+                    // Renaming either slider above would stop that sync without any error.
                     controls.Children.Add(UI.Button("Identity", () => { m.Black = 0; m.Target = MathB.Median(StretchModel.Input.Select(x => x.I).ToArray()); foreach (var p in controls.Children.OfType<StackPanel>()) { var label = p.Children.OfType<TextBlock>().FirstOrDefault(); var slider = p.Children.OfType<Slider>().FirstOrDefault(); if (slider is not null && label?.Text?.StartsWith("Target toy median") == true) slider.Value = m.Target; else if (slider is not null && label?.Text?.StartsWith("Black subtraction") == true) slider.Value = 0; } Draw(); }));
                     draw = () => {
                         // A null result means no curve parameter could be solved. Returning here
@@ -329,8 +329,8 @@ public static class LegacyBLabs
                             [new PlotLine("Invented truth", truthX, truthX.Select(GridModel.Truth).ToArray(), Colors.Gray, Identity: true),
                             new PlotLine("Input point samples", Enumerable.Range(0, 32).Select(i => i + .5).ToArray(), GridModel.Input, Colors.DodgerBlue, Markers: true),
                             new PlotLine("Output values", Enumerable.Range(0, m.Count).Select(i => (i + .5) * 32 / m.Count).ToArray(), outputValues, Colors.Orange, Step: true)], 0, 32, 0, 1));
-                        // This name array must stay in the same order as the method options at
-                        // 258.
+                        // This name array must stay in the same order as the "Toy method"
+                        // options.
                         Readout($"32 fixed input measurements → {m.Count} output values · {new[] { "Nearest sample", "Linear interpolation", "Integer block average" }[m.Method]}");
                         if (level == "advanced") Readout($"Input sample mean {GridModel.Input.Average():F6} · output sample mean {outputValues.Average():F6}"); }; break;
                 }
@@ -432,7 +432,7 @@ public static class LegacyBLabs
                         // clamping. Each channel then meets the threshold at a different raw
                         // intensity.
                         var source = input.Zip(perturbation, (x, y) => { var raw = MathB.Unit(x + .012 * y); return rgb ? new Pixel(MathB.Unit(1.15 * raw), MathB.Unit(.85 * raw), MathB.Unit(.6 * raw)) : MathB.Grey(raw); }).ToArray();
-                        // Values equal to the threshold become 1. The boundary readout at 348
+                        // Values equal to the threshold become 1. The boundary readout below
                         // depends on this strict less-than test.
                         var binary = source.Select(p => p.Map(x => x < threshold ? 0.0 : 1.0)).ToArray();
                         var panels = new List<Control> { LabBUI.Raster("Original synthetic values", source, 96, 64), LabBUI.Raster("Binary selection · zero or one", binary, 96, 64, true) };
@@ -456,7 +456,7 @@ public static class LegacyBLabs
             // The first draw runs once so results appear before any interaction.
             Draw();
             // Commentary indices shown after the lab at every level. Kinds not listed use entry 1.
-            // Indices past the end of the commentary array are skipped at 358, so a short array
+            // Indices past the end of the commentary array are skipped below, so a short array
             // only drops paragraphs.
             int[] available = kind switch { "affine-fit" => [2], "background-comparison" => new[]{6}, "stretching-comparison" => [2,7], "exposure-recovery" => [1,3], "grid-resampling" => [1,2,4], "pixel-permutation" => [2], "neighborhood-detail" => [1,2], "threshold-selection" => [1,6], "psf-profiles" => [1,3], _ => new[] { 1 } };
             // Extra commentary for the advanced level only. It defaults to entry 2.
