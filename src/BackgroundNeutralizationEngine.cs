@@ -29,8 +29,8 @@ public static class BackgroundNeutralizationEngine
 
     public static Fit? Offsets(RGB[] samples, double lower, double upper, double target)
     {
-        // 1536 is Width × Height, so at most one full image of samples is accepted.
-        if (samples.Length == 0 || samples.Length > 1536 || !new[] { lower, upper, target }.All(double.IsFinite) ||
+        // At most one full image of samples is accepted.
+        if (samples.Length == 0 || samples.Length > Width * Height || !new[] { lower, upper, target }.All(double.IsFinite) ||
             lower < 0 || upper > 1 || lower > upper || target < 0 || target > .2 ||
             samples.Any(p => !new[] { p.R, p.G, p.B }.All(double.IsFinite))) return null;
         var means = new double[3]; var counts = new int[3];
