@@ -11,7 +11,7 @@ using Avalonia.Threading;
 
 namespace Atlas.Windows;
 
-/// <summary>Interactive restoration theatre specialized for its demonstration.</summary>
+/// <summary>The interactive view of one lab: its controls, images, charts and metrics, built from its spec.</summary>
 public sealed class NewerLabView : StackPanel
 {
     private static readonly Dictionary<string, LabParameters> Sessions = new();
