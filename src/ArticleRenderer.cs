@@ -86,7 +86,7 @@ public static class ArticleRenderer{
  /// <summary>
  /// Numbering restarts at 1 for each list, and the 24-pixel first column holds the marker.
  /// </summary>
- public static void AddList(StackPanel s,JsonNode? values,bool numbered=false){int i=0;foreach(var v in Items(values)){i++;var row=new Grid{ColumnDefinitions=new ColumnDefinitions("24,*")};var number=Label(numbered?$"{i}.":"•");number.Opacity=.7;var item=Label(v.GetValue<string>());Grid.SetColumn(item,1);row.Children.Add(number);row.Children.Add(item);s.Children.Add(row);}}
+ public static void AddList(StackPanel s,JsonNode? values,bool numbered=false){int i=0;foreach(var v in Items(values)){i++;var row=new Grid{ColumnDefinitions=new ColumnDefinitions("24,*")};var marker=Label(numbered?$"{i}.":"•");marker.Opacity=.7;var item=Label(v.GetValue<string>());Grid.SetColumn(item,1);row.Children.Add(marker);row.Children.Add(item);s.Children.Add(row);}}
  public static Control Code(string code)
  {
   var panel = Stack(8);

@@ -133,10 +133,10 @@ public static class InterfaceView
 			// 360–650.
 			SizeChanged += (_, _) => { var w = Math.Max(200, Bounds.Width); var narrow = w < 800; columns.Width = w; imageColumn.Width = narrow ? w : Math.Max(200, w - 316); details.Width = narrow ? w : 300; columns.ColumnDefinitions = new(narrow ? "*" : "*,300"); columns.RowDefinitions = new(narrow ? "Auto,Auto" : "*"); Grid.SetColumn(details, narrow ? 0 : 1); Grid.SetRow(details, narrow ? 1 : 0); imageScroll.Height = narrow ? 500 : Math.Max(360, Math.Min(650, Bounds.Height - 180)); };
 			DetachedFromVisualTree += (_, _) => { bitmap?.Dispose(); bitmap = null; };
-			var first = Array.FindIndex(shots, s => T(s, "id") == state.Panel);
+			var rememberedIndex = Array.FindIndex(shots, s => T(s, "id") == state.Panel);
 			// The SelectionChanged handler is attached above, so setting the index here performs
 			// the first Load. With no screenshots the index stays -1 and nothing loads.
-			picker.SelectedIndex = first >= 0 ? first : shots.Length > 0 ? 0 : -1;
+			picker.SelectedIndex = rememberedIndex >= 0 ? rememberedIndex : shots.Length > 0 ? 0 : -1;
 			if (shots.Length == 0) imageColumn.Children.Add(ArticleRenderer.Label("Interface images are not available. Continue with How to use for the written walkthrough.", 13, false));
 		}
 
@@ -208,21 +208,21 @@ public static class InterfaceView
 				return;
 			}
 			explanation.Children.Add(ArticleRenderer.Label(T(control, "name"), 17, true));
-			var payload = control[level];
-			if (payload is not null)
+			var forLevel = control[level];
+			if (forLevel is not null)
 			{
 				if (level == "beginner") {
-					ArticleRenderer.Field(explanation, payload, "what", "What it does");
-					ArticleRenderer.Field(explanation, payload, "why", "Why it matters");
-					ArticleRenderer.Field(explanation, payload, "changes", "When you change it");
-					ArticleRenderer.Field(explanation, payload, "starting_point", "Starting point");
-					ArticleRenderer.FieldList(explanation, payload, "mistakes", "Avoid these mistakes");
+					ArticleRenderer.Field(explanation, forLevel, "what", "What it does");
+					ArticleRenderer.Field(explanation, forLevel, "why", "Why it matters");
+					ArticleRenderer.Field(explanation, forLevel, "changes", "When you change it");
+					ArticleRenderer.Field(explanation, forLevel, "starting_point", "Starting point");
+					ArticleRenderer.FieldList(explanation, forLevel, "mistakes", "Avoid these mistakes");
 				} else {
-					ArticleRenderer.Field(explanation, payload, "function", "Technical function");
-					ArticleRenderer.FieldList(explanation, payload, "parameters", "Parameters");
-					ArticleRenderer.FieldList(explanation, payload, "interactions", "Interactions");
-					ArticleRenderer.Field(explanation, payload, "performance", "Performance");
-					ArticleRenderer.FieldList(explanation, payload, "limitations", "Limitations");
+					ArticleRenderer.Field(explanation, forLevel, "function", "Technical function");
+					ArticleRenderer.FieldList(explanation, forLevel, "parameters", "Parameters");
+					ArticleRenderer.FieldList(explanation, forLevel, "interactions", "Interactions");
+					ArticleRenderer.Field(explanation, forLevel, "performance", "Performance");
+					ArticleRenderer.FieldList(explanation, forLevel, "limitations", "Limitations");
 				}
 			}
 			var target = T(control, "related_section");

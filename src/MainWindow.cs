@@ -371,12 +371,12 @@ public sealed class MainWindow : Window
         stack.Children.Add(UI.Text(shortDescription, 15));
         if (a == null)
         {
-            var reference = new WrapPanel { ItemSpacing = 6, LineSpacing = 5 };
+            var badges = new WrapPanel { ItemSpacing = 6, LineSpacing = 5 };
             // Level is clamped into 0..3 to index the four labels, so 5 shows "Deep dive" and -1
             // shows "Incomplete reference".
             foreach (var value in new[] { TitleCase(UI.T(loaded.Record, "entity_type")), UI.T(loaded.Record, "origin") == "unknown" ? "Origin unknown" : TitleCase(UI.T(loaded.Record, "origin")), new[] { "Incomplete reference", "Reference", "Practical guide", "Deep dive" }[Math.Clamp(loaded.Level, 0, 3)], TitleCase(UI.T(loaded.Record, "review_status")) })
-            { var badge = new Border { Child = UI.Secondary(value, 11), Padding = new(7, 3), CornerRadius = new(4) }; badge.Classes.Add("subtle"); reference.Children.Add(badge); }
-            stack.Children.Add(reference);
+            { var badge = new Border { Child = UI.Secondary(value, 11), Padding = new(7, 3), CornerRadius = new(4) }; badge.Classes.Add("subtle"); badges.Children.Add(badge); }
+            stack.Children.Add(badges);
             var categoryNames = UI.A(loaded.Record, "functional_categories").Select(v => store.Taxonomy("category").FirstOrDefault(t => t.Id == v?.ToString())?.Label ?? v?.ToString()).ToArray();
             if (categoryNames.Length > 0) stack.Children.Add(UI.Secondary(string.Join(" · ", categoryNames), 11));
             var stageNames = UI.A(loaded.Record, "workflow_stages").Select(v => store.Taxonomy("stage").FirstOrDefault(t => t.Id == v?.ToString())?.Label ?? v?.ToString()).ToArray();
